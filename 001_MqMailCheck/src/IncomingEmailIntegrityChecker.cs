@@ -1,0 +1,20 @@
+using MqCenCore;
+using VNDBUtils;
+using MqUtilsNET;
+using System.Data.SqlClient;
+using System.Data.OleDb;
+using MqRulesNET;
+using VNMSOffice;
+
+namespace MqMailCheck
+{
+    /// <summary>
+    /// Start does nothing.
+    /// </summary>
+    class IncomingEmailIntegrityChecker
+    {
+        public void Start()
+        {            
+        }
+    }
+}
