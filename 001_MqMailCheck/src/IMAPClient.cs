@@ -5,7 +5,6 @@ using VNDBUtils;
 using MqCenCore;
 using MqUtilsNET;
 using MqRulesNET;
-using MqPop;
 
 namespace MqMailCheck
 {

@@ -4,7 +4,6 @@ using MqUtilsNET;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 using MqRulesNET;
-using VNMSOffice;
 
 namespace MqMailCheck
 {

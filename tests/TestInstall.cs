@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using MqCenCore;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// A fresh install in a temp folder (VN_INSTALL_DIR), set up by the product's own setup.
+    /// </summary>
+    public sealed class TestInstall : IDisposable
+    {
+        public string Root { get; private set; }
+
+        public TestInstall(bool setup = true)
+        {
+            Root = Path.Combine(Path.GetTempPath(), "vn-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("VN_INSTALL_DIR", Root);
+            if (setup)
+                new ApplicationSetup().ForceSetup();
+        }
+
+        /// <summary>
+        /// A trusted session on this install, as the programs open it.
+        /// </summary>
+        public MqCensusSessionCore Open()
+        {
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            VNLogonInfoFile logon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            Assert.True(session.OpenTrustedSession(logon.User, logon.CenSessionFile, "<test>"));
+            return session;
+        }
+
+        public string Log(string program)
+        {
+            string file = Path.Combine(Root, "Logs", program + ".log");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        /// <summary>
+        /// Runs a program of the build under Mono with this install, and waits for it.
+        /// </summary>
+        public Process Start(string exe, string args = "")
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args) { UseShellExecute = false };
+            psi.EnvironmentVariables["VN_INSTALL_DIR"] = Root;
+            return Process.Start(psi);
+        }
+
+        public void Run(string exe, string args = "")
+        {
+            using (Process p = Start(exe, args))
+                Assert.True(p.WaitForExit(120000), exe + " did not end");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("VN_INSTALL_DIR", null);
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
