@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what this machine lacks to build, run and test the product (Debian packages). Safe to run twice.
 set -euo pipefail
-packages=(mono-complete mono-4.0-service mono-fastcgi-server4 nginx-light dovecot-imapd openssl sqlite3)
+packages=(mono-complete mono-4.0-service mono-fastcgi-server4 nginx-light dovecot-imapd openssl sqlite3 curl python3-aiosmtpd slapd)
 missing=()
 for p in "${packages[@]}"; do
   dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing+=("$p")

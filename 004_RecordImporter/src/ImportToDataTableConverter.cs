@@ -26,7 +26,7 @@ namespace RecordImporter
         /// A null converter leaves CustomConverter null and turns off nested flattening; otherwise
         /// the converter's own ConvertPropertiesInLowerLevels setting is copied once here.
         /// </summary>
-        public ImportToDataTableConverter(IImportRecordConverter converter)
+        public ImportToDataTableConverter(IImportRecordConverter converter = null)
         {
             _dataTable = new DataTable();
             var convertPropertiesInLowerLevels = false;

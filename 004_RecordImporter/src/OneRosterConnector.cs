@@ -1,4 +1,3 @@
-using Microsoft.Graph;
 using MqCenCore;
 using MqUtilsNET;
 using Newtonsoft.Json;

@@ -1,6 +1,4 @@
-using Microsoft.Graph;
 using MqCenCore;
-using MqRules;
 using MqUtilsNET;
 using Newtonsoft.Json;
 using RecordImporter.Entities.OneRoster;

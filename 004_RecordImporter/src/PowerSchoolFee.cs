@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using MqCenCore;
 using MqUtilsNET;
-using RestSharp;
 using VNDBUtils;
 
 namespace RecordImporter

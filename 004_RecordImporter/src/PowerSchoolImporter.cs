@@ -1,4 +1,3 @@
-using RecordImporter.Aeries;
 using MqCenCore;
 using MqUtilsNET;
 using System;

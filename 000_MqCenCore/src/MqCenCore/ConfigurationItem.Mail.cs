@@ -15,6 +15,7 @@ namespace MqCenCore
             public static readonly DeclaredDtsField LastProcessedEmailUID = new DeclaredDtsField(1303, "LastProcessedEmailUID");
             public static readonly DeclaredDtsField TimeStamp = new DeclaredDtsField(1304, "TimeStamp");
             public static readonly DeclaredDtsField Failed_Email_UIDs = new DeclaredDtsField(1305, "Failed_Email_UIDs");
+            public static readonly DeclaredDtsField ConfigurationItemID = new DeclaredDtsField(1306, "ConfigurationItemID");
         }
     }
 }

@@ -3,8 +3,31 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using MqCenCore;
 using MqUtilsNET;
 using VNDBUtils;
+
+namespace VNDBUtils
+{
+    public partial class DtsRecordCollection
+    {
+        /// <summary>
+        /// Updates the records whose first field has the first value, else creates one when create is
+        /// set; gives the ID of the record saved, 0 when none was.
+        /// </summary>
+        public int AddOrUpdate(FieldValueCollection values, bool create)
+        {
+            if (values.Count == 0 || values[0].ValueS == "")
+                return 0;
+            SQLStatementBuilder ssb = new SQLStatementBuilder();
+            ssb.AddCondition(values[0].Field.Name, values[0].Value);
+            int[] ids = GetIDs(ssb);
+            if (ids.Length > 0)
+                return Update(ids, values) ? ids[0] : 0;
+            return create ? Add(values) : 0;
+        }
+    }
+}
 
 namespace MqCenCore
 {
@@ -79,7 +102,7 @@ namespace MqCenCore
                 string[][] mappings = rule.GetFieldValueS(ConfigurationItem.DtsFields.Field_Mappings).Split(';')
                     .Select(m => m.Split(new[] { '=' }, 2).Select(s => s.Trim()).ToArray()).Where(m => m.Length == 2).ToArray();
                 List<string[]> rows = ReadCsv(file);
-                int added = 0, updated = 0;
+                int saved = 0;
                 foreach (string[] row in rows.Skip(1))
                 {
                     FieldValueCollection values = new FieldValueCollection(project);
@@ -91,23 +114,10 @@ namespace MqCenCore
                         if (value != null)
                             values.Add(new Field { ID = i, Name = mappings[i][0] }, value, "");
                     }
-                    if (values.Count == 0 || values[0].Field.ID != 0 || values[0].ValueS == "")
-                        continue;
-                    SQLStatementBuilder ssb = new SQLStatementBuilder();
-                    ssb.AddCondition(values[0].Field.Name, values[0].ValueS);
-                    int[] ids = project.Records.GetIDs(ssb);
-                    if (ids.Length > 0)
-                    {
-                        project.Records.Update(ids, values);
-                        updated++;
-                    }
-                    else if (create)
-                    {
-                        project.Records.Add(values);
-                        added++;
-                    }
+                    if (values.Count > 0 && values[0].Field.ID == 0 && project.Records.AddOrUpdate(values, create) > 0)
+                        saved++;
                 }
-                MqEventLog.LogInformation("ImportManagerTool: " + ruleID + " from " + file + ": " + added + " added, " + updated + " updated.");
+                MqEventLog.LogInformation("ImportManagerTool: " + ruleID + " from " + file + ": " + saved + " records created or updated.");
             }
             catch (Exception ex)
             {

@@ -19,7 +19,7 @@ namespace MqRulesNET
         public MqMailIntegration(MqCensusSessionCore session, DtsRecord record)
         {
             _record = record;
-            FieldValueCollection values = record.GetFieldValues(F.Name, F.EMailAddress, F.Mailbox, F.Password, F.HostName, F.Port, F.Enabled, F.Project, F.LastProcessedEmailUID);
+            FieldValueCollection values = record.GetFieldValues(F.Name, F.EMailAddress, F.Mailbox, F.Password, F.HostName, F.Port, F.Enabled, F.Project, F.LastProcessedEmailUID, F.ConfigurationItemID);
             Name = values.GetValueS(F.Name);
             EMailAddress = values.GetValueS(F.EMailAddress);
             Mailbox = values.GetValueS(F.Mailbox);
@@ -28,11 +28,17 @@ namespace MqRulesNET
             Port = values.Get(F.Port).ValueL;
             Enabled = values.Get(F.Enabled).ValueL == 1;
             LastProcessedEmailUID = values.GetValueS(F.LastProcessedEmailUID);
+            ConfigurationItemID = values.Get(F.ConfigurationItemID).ValueL;
             TimeStamp = record.GetFieldValueD(F.TimeStamp);
             Project = session.Projects.Get(values.Get(F.Project).ValueL);
         }
 
-        public int ConfigurationItemID
+        /// <summary>
+        /// The OAuth2 configuration record the mailbox signs in with; 0 when it signs in with its password.
+        /// </summary>
+        public int ConfigurationItemID { get; private set; }
+
+        public int ID
         {
             get { return _record.ID; }
         }
@@ -85,7 +91,7 @@ namespace MqRulesNET
 
         internal void Add(MqMailIntegration integration)
         {
-            _items[integration.ConfigurationItemID] = integration;
+            _items[integration.ID] = integration;
         }
 
         public Array Keys

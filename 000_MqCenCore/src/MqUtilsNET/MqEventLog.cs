@@ -6,7 +6,8 @@ using MqCenCore;
 namespace MqUtilsNET
 {
     /// <summary>
-    /// Writes each entry as one line (time, level, text) to &lt;install root&gt;/Logs/&lt;program name&gt;.log.
+    /// Writes each entry as one line (time, level, text) to &lt;install root&gt;/Logs/&lt;program name&gt;.log
+    /// (a web site's program name is its folder's name).
     /// </summary>
     public static class MqEventLog
     {
@@ -40,7 +41,7 @@ namespace MqUtilsNET
         {
             get
             {
-                string name = Assembly.GetEntryAssembly()?.GetName().Name ?? AppDomain.CurrentDomain.FriendlyName;
+                string name = Assembly.GetEntryAssembly()?.GetName().Name ?? (System.Web.Hosting.HostingEnvironment.IsHosted ? Path.GetFileName(System.Web.Hosting.HostingEnvironment.ApplicationPhysicalPath.TrimEnd('/', '\\')) : AppDomain.CurrentDomain.FriendlyName);
                 foreach (char c in Path.GetInvalidFileNameChars())
                     name = name.Replace(c, '_');
                 return Path.Combine(VIZORInstallationPaths.LogsFolder(), name + ".log");

@@ -1,0 +1,196 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using MqCenCore;
+using MqUtilsNET;
+using RalmeVik;
+using VNDBUtils;
+using Xunit;
+using static Tests.MaintenanceTests;
+
+namespace Tests
+{
+    /// <summary>
+    /// The service RalmeVikService: its run through ExecuteAll, the rules the run rests on, and mono-service.
+    /// </summary>
+    public class ServiceTests
+    {
+        private static readonly string StandInLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "standin-exe.log");
+
+        private static string Log() => File.Exists(MqEventLog.LogFile) ? File.ReadAllText(MqEventLog.LogFile) : "";
+
+        private static string ReadFrom(string file, long offset) => File.Exists(file) ? File.ReadAllText(file).Substring((int)Math.Min(offset, new FileInfo(file).Length)) : "";
+
+        private static long Length(string file) => File.Exists(file) ? new FileInfo(file).Length : 0;
+
+        private static void Wait(Func<bool> done, string what)
+        {
+            for (int i = 0; i < 600 && !done(); i++)
+                Thread.Sleep(100);
+            Assert.True(done(), what);
+        }
+
+        [Fact]
+        public void ExecuteAllRunsEveryStepOnASeededInstall()
+        {
+            using (TestInstall install = new TestInstall())
+            {
+                MqCensusSessionCore s = install.Open();
+                string data = Directory.CreateDirectory(Path.Combine(install.Root, "standin")).FullName;
+                File.WriteAllText(Path.Combine(data, "credentials.json"), "{'jamf':{'users':[{'username':'api','password':'pw'}]},'oauth2':{'clients':[{'tenant':'contoso','client_id':'app','client_secret':'secret','refresh_tokens':['refresh-1']}]}}".Replace('\'', '"'));
+                Directory.CreateDirectory(Path.Combine(data, "jamf"));
+                File.WriteAllText(Path.Combine(data, "jamf", "users.json"), "[{\"id\": 1, \"name\": \"jdoe\", \"email\": \"jdoe@example.org\"}]");
+                TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0);
+                free.Start();
+                int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                using (Process server = install.Start("StandInServer.exe", "--port " + port + " --data " + data))
+                {
+                    try
+                    {
+                        Wait(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, "stand-in server");
+                        VNDataStore cfg = Store(s, 1);
+                        string url = "http://127.0.0.1:" + port + "/";
+                        cfg.Execute("UPDATE [tblDts] SET [Value] = @p0 WHERE [nID] = @p1", url + "connect/", Oauth2.PUBLIC_URL_RECORD);
+                        cfg.Execute("UPDATE [tblDts] SET [Interval_Minutes] = 60 WHERE [nID] IN (104, 105)");
+                        int google = Insert(cfg, "tblDts", "[Name], [Item_Type], [Entity_Type], [Source_System], [Enabled], [Interval_Minutes]", "Google", 4, 3, 4, 1, 60);
+                        cfg.Execute("UPDATE [tblDts] SET [Enabled] = 1, [Service_URL] = @p0, [Username] = 'api', [Password] = 'pw' WHERE [nID] = 415", url + "jamf");
+                        int oauth = Insert(cfg, "tblDts", "[Name], [Item_Type], [RefreshToken], [ClientID], [SecretKey], [Token_URL]", "Azure", 6, "refresh-1", "app", "secret", url + "contoso/oauth2/v2.0/token");
+                        int expired = Insert(s.Census, "tblLogons", "[LogonName], [Token], [dExpiration]", "old", "t1", DateTime.Now.AddDays(-1));
+                        int current = Insert(s.Census, "tblLogons", "[LogonName], [Token], [dExpiration]", "new", "t2", DateTime.Now.AddDays(1));
+                        foreach (int logon in new[] { expired, current })
+                            Insert(s.Census, "tblViewSessions", "[LogonID], [ViewID], [VDName]", logon, 1, "vd");
+                        long tools = Length(StandInLog);
+
+                        Run();
+                        string log = Log();
+                        string[] steps = { "Start ExecuteAll", "Removing Expired Logon Tokens", "Importing from JAMF", "Importing from PowerSchool", "Importing users from Excel",
+                            "Importing assets from Excel", "Running the SCCM Imports", "Running the Kestrel Discovery Imports", "Running the SolarWinds Imports", "Running the Google Sync",
+                            "Running the Asset Maintenance Tasks", "Running Cross Project Tasks", "Refreshing Oauth2 Tokens", "Running the Azure Sync", "Importing Locations",
+                            "Removing Sample Data", "ExecuteSWDisc", "ServiceTasksExecuter.ExecuteActions", "Auto Generating Web Views", "Running the User Maintenance Tasks", "End RalmeVik.ExecuteAll" };
+                        int[] at = steps.Select(step => log.IndexOf(step, StringComparison.Ordinal)).ToArray();
+                        Assert.True(at.All(i => i >= 0) && at.SequenceEqual(at.OrderBy(i => i)), string.Join(",", at) + "\n" + log);
+                        Assert.Equal("new", Rows(s.Census, "SELECT [LogonName] FROM [tblLogons]"));
+                        Assert.Equal("jdoe", Rows(Store(s, 8), "SELECT [Name] FROM [tblDts]"));
+                        Assert.NotEqual("", Rows(cfg, "SELECT [AccessToken] FROM [tblDts] WHERE [nID] = @p0", oauth));
+                        Assert.Equal("2", Rows(cfg, "SELECT COUNT(*) FROM [tblDts] WHERE [nID] IN (104, 105) AND [Last_Run] IS NOT NULL"));
+                        string ran = ReadFrom(StandInLog, tools);
+                        Assert.Contains("VNConfigUtils.exe 1", ran);
+                        Assert.Contains("MqSWDisc.exe", ran);
+                        Assert.Contains("ExecutePendingActions service=SyncGGlService", File.ReadAllText(Path.Combine(data, "webapi.log")));
+
+                        cfg.Execute("UPDATE [tblDts] SET [Last_Run] = @p0 WHERE [nID] = @p1", DateTime.Now, google);
+                        tools = Length(StandInLog);
+                        Run();
+                        Assert.Contains("ImportContinuation: the import of rule " + google, Log());
+                        Assert.Contains("VNConfigUtils.exe 2", ReadFrom(StandInLog, tools));
+                    }
+                    finally
+                    {
+                        server.Kill();
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void ConnectorExportsWhenLocalAndDueAndImportsWhenEnabled()
+        {
+            using (TestInstall install = new TestInstall())
+            {
+                MqCensusSessionCore s = install.Open();
+                VNDataStore cfg = Store(s, 1);
+                string exported = Path.Combine(install.Root, "DataExport", "Solarwinds", "standin-exe.log");
+                Func<int> imports = () => Log().Split('\n').Count(l => l.Contains("ImportManagerTool: Import_SolarWindsToAssets"));
+
+                BaseExtConnectorManager.ExecuteImportTasks<SolarWindsConnectorManager>(s);
+                Assert.Equal(0, imports());
+                cfg.Execute("UPDATE [tblDts] SET [Interval_Minutes] = 60, [UseLocalConnector] = 0 WHERE [nID] = 102");
+                BaseExtConnectorManager.ExecuteImportTasks<SolarWindsConnectorManager>(s);
+                Assert.Equal(1, imports());
+                Assert.False(File.Exists(exported));
+
+                cfg.Execute("UPDATE [tblDts] SET [UseLocalConnector] = 1 WHERE [nID] = 102");
+                for (int run = 2; run <= 3; run++)
+                {
+                    BaseExtConnectorManager.ExecuteImportTasks<SolarWindsConnectorManager>(s);
+                    Assert.Equal(run, imports());
+                    Assert.Single(File.ReadAllLines(exported));
+                    Assert.Equal("1", Rows(cfg, "SELECT COUNT(*) FROM [tblDts] WHERE [nID] = 102 AND [Last_Run] IS NOT NULL"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ExecuteIfTimeToRunRecordsOnlyASuccessfulRun()
+        {
+            using (TestInstall install = new TestInstall())
+            {
+                MqCensusSessionCore s = install.Open();
+                Due(s, ConfigurationItem.RecordIDs.AutoDISCInSWInventory);
+                ScheduledTask task = s.Settings.GetScheduledTask(ConfigurationItem.RecordIDs.AutoDISCInSWInventory);
+                string state = "SELECT IFNULL([Run_Now], 0) || ':' || ([Last_Run] IS NOT NULL) FROM [tblDts] WHERE [nID] = 104";
+
+                Assert.False(task.ExecuteIfTimeToRun(session => false));
+                Assert.Equal("1:0", Rows(Store(s, 1), state));
+                Assert.True(task.ExecuteIfTimeToRun(session => true));
+                Assert.Equal("0:1", Rows(Store(s, 1), state));
+                Assert.False(task.ExecuteIfTimeToRun(session => throw new InvalidOperationException("not due, not run")));
+            }
+        }
+
+        [Fact]
+        public void ARunStartedWhileOneRunsIsOnlyLogged()
+        {
+            using (TestInstall install = new TestInstall())
+            {
+                FieldInfo running = typeof(ServiceTasksExecuter).GetField("_isRunning", BindingFlags.NonPublic | BindingFlags.Static);
+                running.SetValue(null, true);
+                try
+                {
+                    Run();
+                }
+                finally
+                {
+                    running.SetValue(null, false);
+                }
+                Assert.Contains("Not running this time since it's already running", Log());
+                Assert.DoesNotContain("Start ExecuteAll", Log());
+            }
+        }
+
+        [Fact]
+        public void WithoutTheLogonFileTheStepsAreSkippedAndTheRunEnds()
+        {
+            using (TestInstall install = new TestInstall())
+            {
+                File.Delete(VNLogonInfoFile.GetServiceLogonInfoFile());
+                Run();
+                Assert.Contains("End RalmeVik.ExecuteAll", Log());
+                Assert.DoesNotContain("Removing Expired Logon Tokens", Log());
+            }
+        }
+
+        [Fact]
+        public void MonoServiceStartsTheServiceAndStopsIt()
+        {
+            using (TestInstall install = new TestInstall())
+            {
+                string bin = AppDomain.CurrentDomain.BaseDirectory, lockFile = Path.Combine(install.Root, "service.lock");
+                ProcessStartInfo psi = new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + bin + " " + Path.Combine(bin, "RalmeVik.exe")) { UseShellExecute = false };
+                psi.EnvironmentVariables["VN_INSTALL_DIR"] = install.Root;
+                using (Process start = Process.Start(psi))
+                    Assert.True(start.WaitForExit(30000));
+                string log = Path.Combine(install.Root, "Logs", "RalmeVik.log");
+                Wait(() => File.Exists(log) && File.ReadAllText(log).Contains("End RalmeVik.ExecuteAll"), "the service's first run");
+                string pid = File.ReadAllText(lockFile).Trim();
+                Process.Start("kill", pid).WaitForExit();
+                Wait(() => !Directory.Exists("/proc/" + pid) && !File.Exists(lockFile), "the service's stop");
+            }
+        }
+    }
+}
