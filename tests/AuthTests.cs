@@ -221,7 +221,7 @@ namespace Tests
             store.ClearToken();
             Assert.Equal("", Value(rule, F.Configuration));
             Assert.Null(store.GetAsync<string[]>("user").Result);
-            Assert.Throws<ArgumentException>(() => store.GetAsync<string>(""));
+            Assert.ThrowsAsync<ArgumentException>(() => store.GetAsync<string>("")).Wait();
         }
 
         [Fact]

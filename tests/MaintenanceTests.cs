@@ -19,9 +19,6 @@ namespace Tests
         internal static int Insert(VNDataStore ds, string table, string columns, params object[] values) =>
             ds.Insert("INSERT INTO [" + table + "] (" + columns + ") VALUES (" + string.Join(", ", values.Select((v, i) => "@p" + i)) + ")", values);
 
-        /// <summary>
-        /// The first column of the rows, joined by commas.
-        /// </summary>
         internal static string Rows(VNDataStore ds, string sql, params object[] args) =>
             string.Join(",", ds.ExecuteQuery(sql, args).Tables[0].Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0])));
 
@@ -193,8 +190,7 @@ namespace Tests
             using (TestInstall install = new TestInstall())
             {
                 MqCensusSessionCore s = install.Open();
-                Store(s, 1).Execute("UPDATE [tblDts] SET [Value] = '60' WHERE [nID] = 202");
-                Store(s, 1).Execute("UPDATE [tblDts] SET [Change_the_Status_of_the_User_to] = @p0 WHERE [nID] = 108", UserAccount.State.Inactive);
+                Store(s, 1).Execute("UPDATE [tblDts] SET [Value] = '60', [Change_the_Status_of_the_User_to] = @p0 WHERE [nID] IN (202, 108)", UserAccount.State.Inactive);
                 VNDataStore u = Store(s, 8);
                 string columns = "[Name], [ExternalID], [ExternalID_PowerSchool], [Last_Imported_Date], [State]";
                 int gone = Insert(u, "tblDts", columns, "gone", "e1", null, DateTime.Now.AddMinutes(-61), 1);
@@ -219,9 +215,8 @@ namespace Tests
             {
                 MqCensusSessionCore s = install.Open();
                 int org = Insert(s.Census, "tblOrganizations", "[Name]", "District 1");
-                Insert(Store(s, 8), "tblDts", "[Name], [Organization]", "a", org);
-                Insert(Store(s, 8), "tblDts", "[Name], [Organization]", "b", org);
-                Insert(Store(s, 8), "tblDts", "[Name], [Organization]", "c", org + 1);
+                foreach (int o in new[] { org, org, org + 1 })
+                    Insert(Store(s, 8), "tblDts", "[Organization]", o);
                 Insert(Store(s, 2), "tblDts", "[Name], [Organization]", "L1", org);
                 string kpis = "SELECT [Organization] || ':' || [Users] || ':' || [Assets] FROM [tblOrganizationKPIs]";
 

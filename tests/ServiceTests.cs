@@ -23,9 +23,7 @@ namespace Tests
 
         private static string Log() => File.Exists(MqEventLog.LogFile) ? File.ReadAllText(MqEventLog.LogFile) : "";
 
-        private static string ReadFrom(string file, long offset) => File.Exists(file) ? File.ReadAllText(file).Substring((int)Math.Min(offset, new FileInfo(file).Length)) : "";
-
-        private static long Length(string file) => File.Exists(file) ? new FileInfo(file).Length : 0;
+        private static string[] Tools() => File.Exists(StandInLog) ? File.ReadAllLines(StandInLog) : new string[0];
 
         private static void Wait(Func<bool> done, string what)
         {
@@ -64,7 +62,7 @@ namespace Tests
                         int current = Insert(s.Census, "tblLogons", "[LogonName], [Token], [dExpiration]", "new", "t2", DateTime.Now.AddDays(1));
                         foreach (int logon in new[] { expired, current })
                             Insert(s.Census, "tblViewSessions", "[LogonID], [ViewID], [VDName]", logon, 1, "vd");
-                        long tools = Length(StandInLog);
+                        int tools = Tools().Length;
 
                         Run();
                         string log = Log();
@@ -78,16 +76,16 @@ namespace Tests
                         Assert.Equal("jdoe", Rows(Store(s, 8), "SELECT [Name] FROM [tblDts]"));
                         Assert.NotEqual("", Rows(cfg, "SELECT [AccessToken] FROM [tblDts] WHERE [nID] = @p0", oauth));
                         Assert.Equal("2", Rows(cfg, "SELECT COUNT(*) FROM [tblDts] WHERE [nID] IN (104, 105) AND [Last_Run] IS NOT NULL"));
-                        string ran = ReadFrom(StandInLog, tools);
+                        string ran = string.Join("\n", Tools().Skip(tools));
                         Assert.Contains("VNConfigUtils.exe 1", ran);
                         Assert.Contains("MqSWDisc.exe", ran);
                         Assert.Contains("ExecutePendingActions service=SyncGGlService", File.ReadAllText(Path.Combine(data, "webapi.log")));
 
                         cfg.Execute("UPDATE [tblDts] SET [Last_Run] = @p0 WHERE [nID] = @p1", DateTime.Now, google);
-                        tools = Length(StandInLog);
+                        tools = Tools().Length;
                         Run();
                         Assert.Contains("ImportContinuation: the import of rule " + google, Log());
-                        Assert.Contains("VNConfigUtils.exe 2", ReadFrom(StandInLog, tools));
+                        Assert.Contains("VNConfigUtils.exe 2", string.Join("\n", Tools().Skip(tools)));
                     }
                     finally
                     {

@@ -46,7 +46,7 @@ namespace RalmeVik
                 "WHERE d.[nID] = [tblAllocations].[Installation] AND i.[nID] = [tblAllocations].[Asset_Instance])");
             Dictionary<string, Queue<int>> free = _ds.ExecuteQuery("SELECT [nID], [Asset_Type] FROM [tblAssetInstances] WHERE [nID] NOT IN (SELECT [Asset_Instance] FROM [tblAllocations]) ORDER BY [nID]")
                 .Tables[0].Rows.Cast<DataRow>().GroupBy(r => VNDataRow.Get(r, "Asset_Type")).ToDictionary(g => g.Key, g => new Queue<int>(g.Select(r => r.GetL("nID"))));
-            int allocated = 0, short_ = 0;
+            int allocated = 0, unallocated = 0;
             foreach (DataRow inst in _ds.ExecuteQuery("SELECT [nID], [Asset_Type] FROM " + selected + " WHERE [nID] NOT IN (SELECT [Installation] FROM [tblAllocations]) ORDER BY [nID]").Tables[0].Rows)
             {
                 if (free.TryGetValue(VNDataRow.Get(inst, "Asset_Type"), out Queue<int> instances) && instances.Count > 0)
@@ -55,9 +55,9 @@ namespace RalmeVik
                     allocated++;
                 }
                 else
-                    short_++;
+                    unallocated++;
             }
-            MqEventLog.LogInformation("SWInstallationsCollection.ReconcileWithAssetInstances: " + released + " allocations released, " + allocated + " made, " + short_ + " installations without a free instance.");
+            MqEventLog.LogInformation("SWInstallationsCollection.ReconcileWithAssetInstances: " + released + " allocations released, " + allocated + " made, " + unallocated + " installations without a free instance.");
         }
     }
 }

@@ -118,14 +118,14 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// Queues the resource's actions for that status. A resource headed for 5 is marked 9
-        /// until its actions are complete.
+        /// Queues the resource's actions for that status. A resource headed for 5 (and not there
+        /// yet) is marked 9 until its actions are complete.
         /// </summary>
         public void AddToBeExecuted(int resourceID, int resourceStatus, VNAction.EventTypeEnum eventType)
         {
             Asset asset = new Asset(_session.Projects.Get(VNProject.ProjTemplate.Resources), resourceID);
             Queue(asset.GetDefinedActionIDs(resourceStatus), (int)eventType);
-            if (resourceStatus == 5)
+            if (resourceStatus == 5 && new DtsRecord(asset.Project, resourceID).GetFieldValueL(Asset.DtsFields.Status) != 5)
                 asset.SetProvisioningStatus(9);
         }
 

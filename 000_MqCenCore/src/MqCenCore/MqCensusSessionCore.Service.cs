@@ -50,14 +50,14 @@ namespace MqCenCore
                 MqEventLog.LogInformation("VNLocationCollection.Import: no " + file + " to import.");
                 return;
             }
-            int count = _session.Census.Execute_GetIDs("SELECT [nID] FROM [tblLocations]").Length;
+            Func<int> count = () => Convert.ToInt32(_session.Census.ExecuteScalar("SELECT COUNT(*) FROM [tblLocations]"));
+            int before = count();
             foreach (string line in File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l != ""))
             {
                 if (FindMatchOrCreateInLevel(line, null, UserAccount.DtsFields.Location) == null)
                     new VNLocation(_session, 0) { ShortName = line, Level = VNLocation.LevelEnum.Country, Status = Role.Status.Active }.Add();
             }
-            count = _session.Census.Execute_GetIDs("SELECT [nID] FROM [tblLocations]").Length - count;
-            MqEventLog.LogInformation("VNLocationCollection.Import: " + count + " locations added from " + file + ".");
+            MqEventLog.LogInformation("VNLocationCollection.Import: " + (count() - before) + " locations added from " + file + ".");
         }
     }
 }

@@ -11,7 +11,6 @@ namespace ServiceCensusCore
 	{
 		protected void Application_Start()
 		{
-			GlobalFilters.Filters.Add(new Filters.HttpGetJsonFilter());
 			RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { action = "Index", id = UrlParameter.Optional });
 		}
 	}

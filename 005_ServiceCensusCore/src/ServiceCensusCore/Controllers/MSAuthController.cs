@@ -133,7 +133,7 @@ namespace ServiceCensusCore.Controllers
         {
             var result = await Sync();
             
-            return Json(result);
+            return Json(result, System.Web.Mvc.JsonRequestBehavior.AllowGet);
         }
             
 
