@@ -63,20 +63,15 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// Runs each statement; a column or table that is there already is left as it is.
+        /// Runs each statement; a column that is there already is not added again.
         /// </summary>
         private static void RunSchema(VNDataStore store, string sql)
         {
-            foreach (string statement in Regex.Split(sql, @";\s*$", RegexOptions.Multiline).Select(s => s.Trim()).Where(s => s != ""))
+            foreach (string statement in Regex.Split(Regex.Replace(sql, @"^--.*$", "", RegexOptions.Multiline), @";\s*$", RegexOptions.Multiline).Select(s => s.Trim()).Where(s => s != ""))
             {
-                try
-                {
+                Match addColumn = Regex.Match(statement, @"^ALTER TABLE \[(\w+)\] ADD COLUMN \[(\w+)\]", RegexOptions.IgnoreCase);
+                if (!addColumn.Success || !store.ColumnExists(addColumn.Groups[1].Value, addColumn.Groups[2].Value))
                     store.Execute(statement);
-                }
-                catch (Exception ex) when (ex.Message.Contains("duplicate column"))
-                {
-                    MqEventLog.LogInformation("ApplicationSetup: " + ex.Message, MqEventLog.EventLogLevel.Verbose);
-                }
             }
         }
     }
