@@ -65,7 +65,7 @@ namespace VNDBUtils
         public FieldValueCollection GetFieldValues(params Field[] fields)
         {
             FieldValueCollection values = new FieldValueCollection(Project);
-            DataTable table = Project.Records.Get("[nID] = " + ID, fields.Select(f => f.Name).ToArray());
+            DataTable table = Project.DataStore(VNDataStore.DataStoreType.main).ExecuteQuery("SELECT " + string.Join(", ", fields.Select(f => "[" + f.Name + "]")) + " FROM [tblDts] WHERE [nID] = @p0", ID).Tables[0];
             foreach (Field f in fields)
                 values.Add(f, table.Rows.Count > 0 && table.Rows[0][f.Name] != DBNull.Value ? table.Rows[0][f.Name] : null, "");
             return values;
