@@ -117,7 +117,7 @@ namespace Tests
         public void EachActionKind_DoesItsWork()
         {
             string dir = Path.Combine(Path.GetTempPath(), "vn-hosts-" + Guid.NewGuid().ToString("N"));
-            int smtp = FreePort(), ldap = FreePort();
+            int smtp = TestInstall.FreePort(), ldap = TestInstall.FreePort();
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "accounts.ldif"), "dn: cn=jdoe,dc=example,dc=org\nobjectClass: user\ncn: jdoe\nsn: Doe\ninstanceType: 4\nobjectCategory: cn=Person,dc=example,dc=org\nnTSecurityDescriptor:: AA==\nuserAccountControl: 512\n");
             Hosts("start " + dir + " " + smtp + " " + ldap);
@@ -237,25 +237,9 @@ namespace Tests
             Assert.Equal(3, Field("users", 11, "Status"));
         }
 
-        private static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         private static void Hosts(string args)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "scripts", "action-hosts.sh")))
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            using (Process p = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir, "scripts", "action-hosts.sh") + " " + args) { UseShellExecute = false }))
-            {
-                p.WaitForExit();
-                Assert.Equal(0, p.ExitCode);
-            }
+            TestInstall.Script("action-hosts.sh", args);
         }
     }
 }

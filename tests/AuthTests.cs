@@ -34,10 +34,7 @@ namespace Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to);
             }
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            Port = TestInstall.FreePort();
             _server = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StandInServer.exe") + " --port " + Port + " --data " + Data) { UseShellExecute = false });
             for (int i = 0; ; i++)
             {

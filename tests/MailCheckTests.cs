@@ -35,10 +35,7 @@ namespace Tests
 
         public MailCheckTests()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            _port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            _port = TestInstall.FreePort();
             Directory.CreateDirectory(_dir);
             File.WriteAllText(Path.Combine(_dir, "users"), string.Concat(new[] { "alice", "bob", "carol" }.Select(u => u + ":{PLAIN}pw::::::\n")));
             Dovecot("start " + _dir + " " + _port);
@@ -254,14 +251,7 @@ namespace Tests
 
         private static void Dovecot(string args)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "scripts", "dovecot.sh")))
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            using (Process p = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir, "scripts", "dovecot.sh") + " " + args) { UseShellExecute = false }))
-            {
-                p.WaitForExit();
-                Assert.Equal(0, p.ExitCode);
-            }
+            TestInstall.Script("dovecot.sh", args);
         }
     }
 }

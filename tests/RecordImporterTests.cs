@@ -45,10 +45,7 @@ namespace Tests
                 Session = Install.Open();
                 _data = Path.Combine(Install.Root, "api");
                 Write("credentials.json", new { oneroster = new { clients = new[] { new { client_id = "or", client_secret = "or-s" } } }, powerschool = new { clients = new[] { new { client_id = "ps", client_secret = "ps-s" } } } });
-                TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                int port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
+                int port = TestInstall.FreePort();
                 Url = "http://127.0.0.1:" + port + "/";
                 _server = Install.Start("StandInServer.exe", "--port " + port + " --data \"" + _data + "\"");
                 for (int i = 0; ; i++, Thread.Sleep(100))

@@ -42,10 +42,7 @@ namespace Tests
                 File.WriteAllText(Path.Combine(data, "credentials.json"), "{'jamf':{'users':[{'username':'api','password':'pw'}]},'oauth2':{'clients':[{'tenant':'contoso','client_id':'app','client_secret':'secret','refresh_tokens':['refresh-1']}]}}".Replace('\'', '"'));
                 Directory.CreateDirectory(Path.Combine(data, "jamf"));
                 File.WriteAllText(Path.Combine(data, "jamf", "users.json"), "[{\"id\": 1, \"name\": \"jdoe\", \"email\": \"jdoe@example.org\"}]");
-                TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
+                int port = TestInstall.FreePort();
                 using (Process server = install.Start("StandInServer.exe", "--port " + port + " --data " + data))
                 {
                     try

@@ -57,6 +57,33 @@ namespace Tests
                 Assert.True(p.WaitForExit(120000), exe + " did not end");
         }
 
+        /// <summary>
+        /// A loopback port that nothing listens on.
+        /// </summary>
+        public static int FreePort()
+        {
+            System.Net.Sockets.TcpListener l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Runs one of the repository's scripts/ and checks that it succeeds.
+        /// </summary>
+        public static void Script(string name, string args)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "scripts", name)))
+                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            using (Process p = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir, "scripts", name) + " " + args) { UseShellExecute = false }))
+            {
+                Assert.True(p.WaitForExit(180000), name + " did not end");
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("VN_INSTALL_DIR", null);

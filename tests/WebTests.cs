@@ -46,10 +46,7 @@ namespace Tests
             asset.Execute("INSERT INTO [tblFields] ([nID], [Name], [ChoiceTable], [ChoiceTable_DSType]) VALUES (6100, 'Color', 'tblColors', 2), (6101, 'Plain', 'tblColors', 0)");
             new VNDataStore(Path.Combine(Install.Root, "Data", "config.db")).Execute("UPDATE [tblDts] SET [Value] = 'de-DE' WHERE [nID] = @p0", (int)ConfigurationItemManager.Setting.UI_CONTEXT);
 
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            Port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            Port = TestInstall.FreePort();
             Script("start " + Port);
             Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri("http://127.0.0.1:" + Port + "/") };
         }
@@ -78,14 +75,7 @@ namespace Tests
 
         private static void Script(string args)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "scripts/web.sh")))
-                dir = Path.GetDirectoryName(dir);
-            using (Process p = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir, "scripts/web.sh") + " " + args) { UseShellExecute = false }))
-            {
-                Assert.True(p.WaitForExit(180000));
-                Assert.Equal(0, p.ExitCode);
-            }
+            TestInstall.Script("web.sh", args);
         }
 
         public void Dispose()
