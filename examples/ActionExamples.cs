@@ -14,7 +14,8 @@ namespace Examples
     {
         public static int Add(string[] args, bool byResource)
         {
-            if (args.Length < (byResource ? 3 : 2) || !int.TryParse(args[1], out int id))
+            actionEventType type = actionEventType.provisioning;
+            if (args.Length < (byResource ? 3 : 2) || !int.TryParse(args[1], out int id) || (!byResource && args.Length > 2 && !Enum.TryParse(args[2], out type)))
             {
                 Console.Error.WriteLine(byResource ? "usage: Examples.exe actions-add-by-resource RESOURCE_ID STATUS" : "usage: Examples.exe actions-add EMPLOYEE_ID [provisioning|deprovisioning]");
                 return 2;
@@ -35,7 +36,6 @@ namespace Examples
             }
             else
             {
-                actionEventType type = args.Length > 2 ? (actionEventType)Enum.Parse(typeof(actionEventType), args[2]) : actionEventType.provisioning;
                 exec.AddActionsToBeExecuted(session.DataStore(VNDataStore.DataStoreType.asset).MQDataStore, actions.MQDataStore, id, type, session.CenSessionApp);
             }
             Console.WriteLine("queued runs in the install: " + actions.ExecuteScalar("SELECT COUNT(*) FROM [tblActionExec]"));

@@ -9,7 +9,8 @@ namespace Examples
 {
     /// <summary>
     /// The host's part for 004's roster calls: each opens the install's session, starts the run (an
-    /// async void call) and waits, as a host would, for its "End" line in Logs/Examples.log.
+    /// async void call) and waits, as a host would, for its "End" line in Logs/Examples.log, or for
+    /// an error the run logs (then exit 1).
     /// </summary>
     static class RosterExamples
     {
@@ -55,7 +56,13 @@ namespace Examples
                 using (FileStream fs = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     fs.Seek(start0, SeekOrigin.Begin);
-                    if (new StreamReader(fs).ReadToEnd().Contains(endLine))
+                    string added = new StreamReader(fs).ReadToEnd();
+                    if (added.Contains("\t" + MqEventLog.EventLogLevel.Error + "\t"))
+                    {
+                        Console.Error.WriteLine("The run logged an error; see " + log);
+                        return 1;
+                    }
+                    if (added.Contains(endLine))
                     {
                         Console.WriteLine("Done; the run is logged in " + log);
                         return 0;

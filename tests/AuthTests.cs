@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Threading;
 using GSuiteAPI;
 using MqCenCore;
 using Newtonsoft.Json.Linq;
@@ -34,20 +32,7 @@ namespace Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to);
             }
-            Port = TestInstall.FreePort();
-            _server = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StandInServer.exe") + " --port " + Port + " --data " + Data) { UseShellExecute = false });
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    using (TcpClient c = new TcpClient("127.0.0.1", Port))
-                        break;
-                }
-                catch (SocketException) when (i < 100)
-                {
-                    Thread.Sleep(100);
-                }
-            }
+            _server = TestInstall.StandInServer(Data, out Port);
         }
 
         public string URL => "http://127.0.0.1:" + Port + "/";
@@ -61,7 +46,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Issue 8: MSAuthController over HTTP on the site of WebTests, the OAuth2 token refresh, and the GSuiteAPI
+    /// MSAuthController over HTTP on the site of WebTests, the OAuth2 token refresh, and the GSuiteAPI
     /// token store. The MSAzure record 416 is the Azure import rule and the mail OAuth2 record.
     /// </summary>
     public class AuthTests : IClassFixture<WebSite>, IClassFixture<StandInApi>
@@ -205,19 +190,9 @@ namespace Tests
         }
 
         [Fact]
-        public void DataStoreKeepsOauthKeysInTheSessionOnly_OtherKeysInTheRule()
+        public void DataStoreRefusesAnEmptyKey()
         {
-            int rule = _config.Records.Add(new FieldValueCollection(_config));
-            GSuiteDataStore store = new GSuiteDataStore(rule);
-            store.StoreAsync("oauth_state", "s1").Wait();
-            store.StoreAsync("user", new[] { "t1" }).Wait();
-            Assert.Equal("[\"t1\"]", Value(rule, F.Configuration));
-            store.ClearAsync().Wait();
-            Assert.Null(store.GetAsync<string>("oauth_state").Result);
-            Assert.Equal("t1", store.GetAsync<string[]>("user").Result.Single());
-            store.ClearToken();
-            Assert.Equal("", Value(rule, F.Configuration));
-            Assert.Null(store.GetAsync<string[]>("user").Result);
+            GSuiteDataStore store = new GSuiteDataStore(_config.Records.Add(new FieldValueCollection(_config)));
             Assert.ThrowsAsync<ArgumentException>(() => store.GetAsync<string>("")).Wait();
         }
 

@@ -14,7 +14,7 @@ using F = MqCenCore.ConfigurationItem.DtsFields;
 namespace Tests
 {
     /// <summary>
-    /// Issue 4: the Excel, JAMF and Azure importers and the connector import tool, on installs made by the setup.
+    /// The Excel, JAMF and Azure importers and the connector import tool, on installs made by the setup.
     /// </summary>
     public class ImportersTests
     {
@@ -88,6 +88,23 @@ namespace Tests
                 Assert.Equal(new OrganizationCollection(session).Get("Science").ID.ToString(), Value(users, "jdoe", "Organization"));
                 Assert.Equal(arts.ToString(), Value(users, "rroe", "Organization"));
                 Assert.Equal(2, session.Census.ExecuteScalar("SELECT COUNT(*) FROM [tblOrganizations]").IfNullL());
+            }
+        }
+
+        [Fact]
+        public void ExcelUsers_ARowWithoutUserNameIsSkippedWithAWarning()
+        {
+            using (TestInstall install = new TestInstall())
+            {
+                MqCensusSessionCore session = install.Open();
+                Workbook(Path.Combine(install.Root, "DataExport", "Users.xlsx"), "User Name|Last Name", "jdoe|Doe", "|Nameless", "rroe|Roe");
+                for (int run = 1; run <= 2; run++)
+                {
+                    Set(session, 413, F.Run_Now, 1);
+                    new ExcelImporter(session).ImportUsers("");
+                }
+                Assert.Equal(2, Rows(session, VNProject.ProjTemplate.UserManager, "Name").Rows.Count);
+                Assert.Equal(2, File.ReadAllLines(MqEventLog.LogFile).Count(l => l.Contains("\tWarning\tUserImportRule.Import: a row without a user name is skipped")));
             }
         }
 

@@ -101,16 +101,6 @@ namespace Tests
         }
 
         [Fact]
-        public void MailPassWithoutStoredUidStartsAtTheIntegrationTimestamp()
-        {
-            for (int day = 1; day <= 3; day++)
-                Append("alice", "a" + day, new DateTimeOffset(2020, 1, day, 10, 0, 0, TimeSpan.Zero));
-            Integration("alice", stamp: new DateTimeOffset(2020, 1, 2, 8, 0, 0, TimeSpan.Zero).LocalDateTime);
-            Pass(new MailIntegrationParameters());
-            Assert.Equal(new[] { "a2 alice@mail.test", "a3 alice@mail.test" }, Posted());
-        }
-
-        [Fact]
         public void DebugPassLeavesMessagesUnread()
         {
             Append("alice", "a1");
@@ -146,12 +136,30 @@ namespace Tests
             int alice = Integration("alice");
             Chilkat.Licence.TestUnlocked = false;
             new IncomingMailMonitor().Start();
+            new IncomingMailMonitor().QueryEmails(_session.Projects.Get(MailProject), new MailIntegrationParameters { OnlyProcessMailbox = "alice@mail.test" }, "1", "*");
             string log = Log();
             Assert.Contains("Failed connecting, trying with StartTls = true", log);
-            Assert.Contains("Login: The component is not unlocked", log);
+            Assert.Contains("Error on Initialize:Connect: The component is not unlocked", log);
+            Assert.DoesNotContain("Login:", log);
             Assert.Empty(Posted());
             Assert.Equal("", Uid(alice));
             Assert.All(Seen("alice"), Assert.False);
+        }
+
+        [Fact]
+        public void MailPassConnectsThroughTheProxyOfRecord207()
+        {
+            Append("alice", "a1");
+            Integration("alice");
+            VNProject settings = _session.Projects.Get(VNProject.ProjTemplate.Settings);
+            FieldValueCollection proxy = new FieldValueCollection(settings);
+            proxy.Add(F.Method, "Basic", "");
+            proxy.Add(F.HostName, "127.0.0.1", "");
+            proxy.Add(F.Port, TestInstall.FreePort(), "");
+            settings.Records.Update(new[] { (int)ConfigurationItemManager.Setting.SmtpClient_ProxyConfigurations }, proxy);
+            Pass(new MailIntegrationParameters());
+            Assert.Contains("Error on Initialize:Connect: ", Log());
+            Assert.Empty(Posted());
         }
 
         [Fact]

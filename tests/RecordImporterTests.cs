@@ -4,8 +4,6 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using MqCenCore;
@@ -45,21 +43,8 @@ namespace Tests
                 Session = Install.Open();
                 _data = Path.Combine(Install.Root, "api");
                 Write("credentials.json", new { oneroster = new { clients = new[] { new { client_id = "or", client_secret = "or-s" } } }, powerschool = new { clients = new[] { new { client_id = "ps", client_secret = "ps-s" } } } });
-                int port = TestInstall.FreePort();
+                _server = TestInstall.StandInServer(_data, out int port);
                 Url = "http://127.0.0.1:" + port + "/";
-                _server = Install.Start("StandInServer.exe", "--port " + port + " --data \"" + _data + "\"");
-                for (int i = 0; ; i++, Thread.Sleep(100))
-                {
-                    try
-                    {
-                        using (TcpClient c = new TcpClient())
-                            c.Connect(IPAddress.Loopback, port);
-                        break;
-                    }
-                    catch (SocketException) when (i < 100)
-                    {
-                    }
-                }
                 // The school's own user field that the PowerSchool extension u_student.bus_route fills.
                 VNDataStore users = Session.Projects.GetUsersProject().DataStore(VNDataStore.DataStoreType.main);
                 users.Execute("ALTER TABLE [tblDts] ADD COLUMN [Bus_Route] TEXT");
@@ -205,6 +190,20 @@ namespace Tests
         }
 
         [Fact]
+        public void OneRosterImport_TakesMaximumItemsRowsAPage()
+        {
+            using (Roster r = new Roster())
+            {
+                r.Write("oneroster/schools.json", new[] { new { sourceId = "sch-1", name = "North Elementary", metadata = new { city = "Springfield" } } });
+                r.Write("oneroster/users.json", new[] { "ann", "bob", "cid" }.Select(n => new { sourceId = n, role = "student", username = n, familyName = n, email = n + "@x.org", orgs = new[] { new { sourceId = "sch-1" } } }));
+                ImportRule rule = AddRule(r.Session, ImportRule.SourceSystemType.ONEROSTER, OR_MAP, r.Url, "or-s", 2);
+                r.Run(s => new OneRosterConnector().ImportUsers(s), "ImportUsers: End");
+                Assert.Equal(new[] { "ann", "bob" }, r.Users().Keys.OrderBy(k => k));
+                Assert.Equal(2, rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Last_Run_Count));
+            }
+        }
+
+        [Fact]
         public void PowerSchoolImport_ImportsDistrictStaffAndActiveStudentsWithEMail()
         {
             using (Roster r = new Roster())
@@ -294,15 +293,15 @@ namespace Tests
         }
 
         [Fact]
-        public void DataTableConverter_CountsAcceptedRowsToTheLimitFlattensPathsAndConvertsByValueType()
+        public void DataTableConverter_FlattensPathsAndConvertsByValueType()
         {
             using (TestInstall install = new TestInstall())
             {
                 MqCensusSessionCore s = install.Open();
                 List<PowerSchoolStaffDetail> staff = Enumerable.Range(1, 5).Select(i => new PowerSchoolStaffDetail { id = i.ToString(), name = new PowerSchoolName { last_name = "L" + i },
                     school_affiliations = new PowerSchoolSchoolAffiliations { school_affiliation = new List<PowerSchoolSchoolAffiliation> { new PowerSchoolSchoolAffiliation { type = "1" } } } }).ToList();
-                DataTable t = new ImportToDataTableConverter { ConvertPropertiesInLowerLevels = true }.Convert(staff, AddRule(s, ImportRule.SourceSystemType.PowerSchool, "2001=id", maximumItems: 3));
-                Assert.Equal(2, t.Rows.Count);
+                DataTable t = new ImportToDataTableConverter { ConvertPropertiesInLowerLevels = true }.Convert(staff, AddRule(s, ImportRule.SourceSystemType.PowerSchool, "2001=id"));
+                Assert.Equal(5, t.Rows.Count);
                 Assert.Equal("L2", t.Rows[1]["name.last_name"]);
                 Assert.Equal("1", t.Rows[0]["school_affiliations.school_affiliation.Item.type"]);
                 Assert.False(t.Columns.Contains("name"));

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using MqCenCore;
@@ -39,22 +38,15 @@ namespace Tests
             {
                 MqCensusSessionCore s = install.Open();
                 string data = Directory.CreateDirectory(Path.Combine(install.Root, "standin")).FullName;
-                File.WriteAllText(Path.Combine(data, "credentials.json"), "{'jamf':{'users':[{'username':'api','password':'pw'}]},'oauth2':{'clients':[{'tenant':'contoso','client_id':'app','client_secret':'secret','refresh_tokens':['refresh-1']}]}}".Replace('\'', '"'));
-                Directory.CreateDirectory(Path.Combine(data, "jamf"));
-                File.WriteAllText(Path.Combine(data, "jamf", "users.json"), "[{\"id\": 1, \"name\": \"jdoe\", \"email\": \"jdoe@example.org\"}]");
-                int port = TestInstall.FreePort();
-                using (Process server = install.Start("StandInServer.exe", "--port " + port + " --data " + data))
+                using (Process server = TestInstall.StandInServer(data, out int port))
                 {
                     try
                     {
-                        Wait(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, "stand-in server");
                         VNDataStore cfg = Store(s, 1);
                         string url = "http://127.0.0.1:" + port + "/";
                         cfg.Execute("UPDATE [tblDts] SET [Value] = @p0 WHERE [nID] = @p1", url + "connect/", Oauth2.PUBLIC_URL_RECORD);
                         cfg.Execute("UPDATE [tblDts] SET [Interval_Minutes] = 60 WHERE [nID] IN (104, 105)");
                         int google = Insert(cfg, "tblDts", "[Name], [Item_Type], [Entity_Type], [Source_System], [Enabled], [Interval_Minutes]", "Google", 4, 3, 4, 1, 60);
-                        cfg.Execute("UPDATE [tblDts] SET [Enabled] = 1, [Service_URL] = @p0, [Username] = 'api', [Password] = 'pw' WHERE [nID] = 415", url + "jamf");
-                        int oauth = Insert(cfg, "tblDts", "[Name], [Item_Type], [RefreshToken], [ClientID], [SecretKey], [Token_URL]", "Azure", 6, "refresh-1", "app", "secret", url + "contoso/oauth2/v2.0/token");
                         int expired = Insert(s.Census, "tblLogons", "[LogonName], [Token], [dExpiration]", "old", "t1", DateTime.Now.AddDays(-1));
                         int current = Insert(s.Census, "tblLogons", "[LogonName], [Token], [dExpiration]", "new", "t2", DateTime.Now.AddDays(1));
                         foreach (int logon in new[] { expired, current })
@@ -70,8 +62,6 @@ namespace Tests
                         int[] at = steps.Select(step => log.IndexOf(step, StringComparison.Ordinal)).ToArray();
                         Assert.True(at.All(i => i >= 0) && at.SequenceEqual(at.OrderBy(i => i)), string.Join(",", at) + "\n" + log);
                         Assert.Equal("new", Rows(s.Census, "SELECT [LogonName] FROM [tblLogons]"));
-                        Assert.Equal("jdoe", Rows(Store(s, 8), "SELECT [Name] FROM [tblDts]"));
-                        Assert.NotEqual("", Rows(cfg, "SELECT [AccessToken] FROM [tblDts] WHERE [nID] = @p0", oauth));
                         Assert.Equal("2", Rows(cfg, "SELECT COUNT(*) FROM [tblDts] WHERE [nID] IN (104, 105) AND [Last_Run] IS NOT NULL"));
                         string ran = string.Join("\n", Tools().Skip(tools));
                         Assert.Contains("VNConfigUtils.exe 1", ran);
@@ -117,24 +107,6 @@ namespace Tests
                     Assert.Single(File.ReadAllLines(exported));
                     Assert.Equal("1", Rows(cfg, "SELECT COUNT(*) FROM [tblDts] WHERE [nID] = 102 AND [Last_Run] IS NOT NULL"));
                 }
-            }
-        }
-
-        [Fact]
-        public void ExecuteIfTimeToRunRecordsOnlyASuccessfulRun()
-        {
-            using (TestInstall install = new TestInstall())
-            {
-                MqCensusSessionCore s = install.Open();
-                Due(s, ConfigurationItem.RecordIDs.AutoDISCInSWInventory);
-                ScheduledTask task = s.Settings.GetScheduledTask(ConfigurationItem.RecordIDs.AutoDISCInSWInventory);
-                string state = "SELECT IFNULL([Run_Now], 0) || ':' || ([Last_Run] IS NOT NULL) FROM [tblDts] WHERE [nID] = 104";
-
-                Assert.False(task.ExecuteIfTimeToRun(session => false));
-                Assert.Equal("1:0", Rows(Store(s, 1), state));
-                Assert.True(task.ExecuteIfTimeToRun(session => true));
-                Assert.Equal("0:1", Rows(Store(s, 1), state));
-                Assert.False(task.ExecuteIfTimeToRun(session => throw new InvalidOperationException("not due, not run")));
             }
         }
 

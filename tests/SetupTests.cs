@@ -93,6 +93,7 @@ namespace Tests
                 Assert.True(task.IsTimeToRun());
                 Assert.True(task.ExecuteIfTimeToRun(s => s != null));
                 Assert.False(task.IsTimeToRun());
+                Assert.False(task.ExecuteIfTimeToRun(s => throw new InvalidOperationException("not due, not run")));
 
                 values = new FieldValueCollection(settings);
                 values.Add(ConfigurationItem.DtsFields.Run_Now, 1, "");

@@ -70,6 +70,26 @@ namespace Tests
         }
 
         /// <summary>
+        /// Starts the stand-in server on a free loopback port with the data of this folder, and waits until it listens.
+        /// </summary>
+        public static Process StandInServer(string data, out int port)
+        {
+            port = FreePort();
+            Process server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StandInServer.exe") + "\" --port " + port + " --data \"" + data + "\"") { UseShellExecute = false });
+            for (int i = 0; ; i++, System.Threading.Thread.Sleep(100))
+            {
+                try
+                {
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                        return server;
+                }
+                catch (System.Net.Sockets.SocketException) when (i < 100)
+                {
+                }
+            }
+        }
+
+        /// <summary>
         /// Runs one of the repository's scripts/ and checks that it succeeds.
         /// </summary>
         public static void Script(string name, string args)

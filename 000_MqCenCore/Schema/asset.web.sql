@@ -1,3 +1,3 @@
--- The resources project's URL field (issue 7): VNS/GetDTSRecordID finds a record by the address it holds.
+-- The resources project's URL field: VNS/GetDTSRecordID finds a record by the address it holds.
 ALTER TABLE [tblDts] ADD COLUMN [URL] TEXT;
 INSERT OR IGNORE INTO [tblFields] ([nID], [Name], [Caption]) VALUES (6000, 'URL', 'URL');

@@ -1,2 +1,2 @@
--- The email-posting project (issue 6): mail read from its mailboxes is posted as its records.
+-- The email-posting project: mail read from its mailboxes is posted as its records.
 INSERT OR IGNORE INTO [tblProjects] ([nID], [Name], [DataStore], [Features]) VALUES (30, 'Mail Postings', 'mailposts', 'EmailPosting');

@@ -1,4 +1,4 @@
--- The web service's rows (issue 7): logons with their tokens, virtual directories, web views and their reports, view sessions and icons.
+-- The web service's rows: logons with their tokens, virtual directories, web views and their reports, view sessions and icons.
 CREATE TABLE IF NOT EXISTS [tblLogons] ([nID] INTEGER PRIMARY KEY, [LogonName] TEXT, [Token] TEXT, [dExpiration] DATETIME);
 CREATE TABLE IF NOT EXISTS [tblVirtualDirs] ([nID] INTEGER PRIMARY KEY, [Name] TEXT, [MaxSessions] INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS [tblWebViews] ([nID] INTEGER PRIMARY KEY, [Name] TEXT, [ProjectID] INTEGER);

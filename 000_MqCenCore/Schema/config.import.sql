@@ -1,4 +1,4 @@
--- Import rules (issue 3): configuration records with Item_Type 4, [Entity_Type] and [Source_System] (ImportRule enums),
+-- Import rules: configuration records with Item_Type 4, [Entity_Type] and [Source_System] (ImportRule enums),
 -- [Service_URL], [ClientID], [SecretKey], [Mapped_Fields] (JSON [{"FieldID":2001,"ExternalFieldName":"username"}, ...]),
 -- [Default_Values] (JSON [{"FieldID":2006,"DefaultValue":"1"}, ...]), [MaximumItems] (0 = no limit); the schedule is
 -- [Enabled], [Interval_Minutes], [Last_Run], [Run_Now]. Records 110 and 111 hold the OneRoster and PowerSchool settings:

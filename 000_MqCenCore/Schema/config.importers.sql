@@ -1,4 +1,4 @@
--- The Excel, JAMF and Azure import rules (issue 4), off until an administrator enables them: [Import_File] is the workbook
+-- The Excel, JAMF and Azure import rules, off until an administrator enables them: [Import_File] is the workbook
 -- (under DataExport, or a full path); 415 needs the JAMF API address in [Service_URL] and its [Username] and [Password];
 -- 416 is the MSAzure record whose token SetupAuthentication saves. Field IDs: UserAccount 2001-2008, assets 3200-3209.
 INSERT OR IGNORE INTO [tblDts] ([nID], [Name], [Item_Type], [Entity_Type], [Source_System], [Enabled], [Interval_Minutes], [Import_File], [Service_URL], [Mapped_Fields]) VALUES

@@ -1,4 +1,4 @@
--- The user account fields the imports fill (issue 3); [Location] and [Organization] hold IDs from census.db.
+-- The user account fields the imports fill; [Location] and [Organization] hold IDs from census.db.
 ALTER TABLE [tblDts] ADD COLUMN [First_Name] TEXT;
 ALTER TABLE [tblDts] ADD COLUMN [Last_Name] TEXT;
 ALTER TABLE [tblDts] ADD COLUMN [Email] TEXT;

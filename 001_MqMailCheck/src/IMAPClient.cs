@@ -164,8 +164,8 @@ namespace MqMailCheck
         }
         
         /// <summary>
-        /// Returns true even when both connect attempts fail, because retVal is overwritten after
-        /// them. The real failure shows up later, at Login.
+        /// Returns whether a connect attempt succeeded: the default settings first, then StartTls.
+        /// False also when an error is thrown, which is logged.
         /// </summary>
         private bool Initialize(MqMailIntegration integration, VNProject project, MqCensusSessionCore session)
         {
@@ -251,8 +251,6 @@ namespace MqMailCheck
                 }
 
                 MqEventLog.LogInformation("IMAPClient.Initialize IMAP is using a Connect timeout of '" + connectTimeout + "' as well as a Read timeout of '" + readTimeout + "'.");
-
-                retVal = true;
             }
             catch (Exception x)
             {                

@@ -56,9 +56,9 @@ namespace RecordImporter
                 // Use the first record to determine the columns required for the data table.
                 var objPropertyInfos = sourceCollectionObjects[0].GetType().GetProperties();
                 objPropertyInfos = CreateDataTableStructure(_dataTable, objPropertyInfos, "");
-                // count starts at 1 and grows only for accepted rows, so with a limit of 3 the
-                // loop stops after two rows are added (count reaches 3). Rejected objects do not
-                // count toward the limit.
+                // count starts at 1 and grows only for accepted rows, so the loop stops once
+                // limit rows are added (count passes the limit). Rejected objects do not count
+                // toward the limit.
                 var count = 1;
                 foreach (var rec in sourceCollectionObjects)
                 {
@@ -80,7 +80,7 @@ namespace RecordImporter
                         _dataTable.Rows.Add(row);
                         count ++;
                     }
-                    if (count >= limit && limit > 0)
+                    if (count > limit && limit > 0)
                     {
                         MqEventLog.LogInformation("Exiting the import because there's a limit of " + limit, MqEventLog.EventLogLevel.Critical);
                         break;

@@ -77,7 +77,7 @@ namespace RecordImporter
         /// Creates or updates one user per row from the mapped columns, with the rule's default values
         /// (and organization) for the fields the row leaves empty. A user is found again by PowerSchool ID,
         /// external ID, e-mail or name, in that order. Each is marked imported now and active, put in the
-        /// groups, and counted in ImpRuleDefinition.TotalImported.
+        /// groups, and counted in ImpRuleDefinition.TotalImported. A row without a user name is skipped.
         /// </summary>
         public void Import(DataTable records, string[] groups)
         {
@@ -97,6 +97,11 @@ namespace RecordImporter
                     if (SkipIfNoEmail && values.GetValueS(UserAccount.DtsFields.Email) == "")
                     {
                         MqEventLog.LogInformation("UserImportRule.Import: " + values.GetValueS(UserAccount.DtsFields.Name) + " is skipped, it has no e-mail");
+                        continue;
+                    }
+                    if (values.GetValueS(UserAccount.DtsFields.Name) == "")
+                    {
+                        MqEventLog.LogWarning("UserImportRule.Import: a row without a user name is skipped, the user name is the key");
                         continue;
                     }
                     values.Add(UserAccount.DtsFields.Last_Imported_Date, DateTime.Now, "");

@@ -24,9 +24,6 @@ namespace Chilkat
         public string Uidl { get; }
         public string Subject => _message.Subject ?? "";
         public string From => _message.From.ToString();
-        public string FromAddress => _message.From.Mailboxes.FirstOrDefault()?.Address ?? "";
-        /// <summary>The HTML body when there is one, else the plain-text body.</summary>
-        public string Body => _message.HtmlBody ?? _message.TextBody ?? "";
         /// <summary>The Date header in local time.</summary>
         public DateTime EmailDate => _message.Date.LocalDateTime;
         public int NumAttachments => _attachments.Count;
@@ -40,7 +37,6 @@ namespace Chilkat
 
         public string GetPlainTextBody() => Result(_message.TextBody);
         public string GetHtmlBody() => Result(_message.HtmlBody);
-        public string GetHeaderField(string fieldName) => Result(_message.Headers[fieldName]);
 
         public string GetAttachmentFilename(int index)
         {

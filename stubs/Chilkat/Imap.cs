@@ -2,9 +2,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using MailKit;
 using MailKit.Net.Imap;
+using MailKit.Net.Proxy;
 using MailKit.Security;
 using MimeKit;
 
@@ -49,7 +51,7 @@ namespace Chilkat
             return LastMethodSuccess = false;
         }
 
-        /// <summary>Implicit TLS when Ssl, else plain with STARTTLS when StartTls.</summary>
+        /// <summary>Implicit TLS when Ssl, else plain with STARTTLS when StartTls; through the HTTP proxy when HttpProxyHostname is set.</summary>
         public bool Connect(string hostname) => Run(nameof(Connect), () =>
         {
             Close();
@@ -57,6 +59,11 @@ namespace Chilkat
             _client = _log == null ? new ImapClient() : new ImapClient(new ProtocolLogger(_log, true));
             _client.ServerCertificateValidationCallback = (s, c, h, e) => true;
             _client.CheckCertificateRevocation = false;
+            if (!string.IsNullOrEmpty(HttpProxyHostname))
+            {
+                _client.ProxyClient = string.IsNullOrEmpty(HttpProxyUsername) ? new HttpProxyClient(HttpProxyHostname, HttpProxyPort)
+                    : new HttpProxyClient(HttpProxyHostname, HttpProxyPort, new NetworkCredential(HttpProxyUsername, HttpProxyPassword, HttpProxyDomain));
+            }
             _client.Timeout = Ms(ConnectTimeout);
             _client.Connect(hostname, Port, Ssl ? SecureSocketOptions.SslOnConnect : StartTls ? SecureSocketOptions.StartTls : SecureSocketOptions.None);
             _client.Timeout = Ms(ReadTimeout);

@@ -7,21 +7,15 @@ namespace Chilkat
     /// </summary>
     public class MailMan
     {
-        public bool LastMethodSuccess { get; private set; }
-        public string LastErrorText { get; private set; } = "";
-
         /// <summary>Refuses every code: no licence can be validated here.</summary>
         public bool UnlockComponent(string unlockCode)
         {
-            LastErrorText = Licence.BadCode;
-            return LastMethodSuccess = false;
+            return false;
         }
 
-        /// <summary>Fetches by POP3 UIDL. Returns null, with the reason in LastErrorText.</summary>
+        /// <summary>Fetches by POP3 UIDL. Returns null: there is no POP3 server to fetch from.</summary>
         public Email FetchEmail(string uidl)
         {
-            LastMethodSuccess = false;
-            LastErrorText = "FetchEmail: " + (Licence.TestUnlocked ? "no POP3 server (MailHost) is set, message " + uidl + " cannot be fetched." : Licence.NotUnlocked);
             return null;
         }
     }

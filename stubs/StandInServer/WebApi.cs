@@ -26,7 +26,7 @@ namespace StandInServer
             }
             lock (LogLock)
                 File.AppendAllText(Path.Combine(Server.DataDir, "webapi.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ExecutePendingActions service=" + service + Environment.NewLine);
-            c.Json(200, new JObject { ["Result"] = true, ["Message"] = "Pending actions of " + service + " executed" });
+            c.Json(200, new JObject { ["Result"] = true, ["Message"] = "The call for " + service + " is recorded" });
         }
     }
 }

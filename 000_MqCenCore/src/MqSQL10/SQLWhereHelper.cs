@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using VNDBUtils;
 
 namespace MqSQL10
@@ -13,6 +14,8 @@ namespace MqSQL10
     /// Formats a value as an SQL literal of a field type: 8 a date, 0x65 a date and time (as the
     /// datastore keeps them), any other type as text. An unreadable date gives "".
     /// </summary>
+    [ComVisible(true)]
+    [Guid("4066114D-0312-47B6-8354-589A7CADF70D")]
     public class CMqSQLWhereHelper : IMqSQLWhereHelper
     {
         public string FormatValue(string value, int fieldType, VNDataStore.DBProvider provider, bool flag)
