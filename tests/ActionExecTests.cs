@@ -96,7 +96,7 @@ namespace Tests
         public void Cycle_EndedOnlyJob_QueuesDeprovisioningAndTerminatesAccount()
         {
             Insert(Db("users"), "tblDts", "nID", 1, "Name", "Ann");
-            Job("tblUser_Employment", 1, 100, 200, 300, 400, 3);
+            Job("tblUser", 1, 100, 200, 300, 400, 3);
             int bye = Action(2, 2, 1, "Command", "/bin/echo", "Arguments", "bye-ann");
             int later = Action(2, 2, 1, "Command", "/bin/echo", "Earliest_Start_Date", DateTime.Now.AddDays(1));
             int hire = Action(2, 1, 1, "Command", "/bin/echo");
@@ -217,6 +217,7 @@ namespace Tests
         public void EndedJob_WithAnotherActiveJob_KeepsTheSharedRolesAndTheAccount()
         {
             Insert(Db("users"), "tblDts", "nID", 9, "Name", "Bo");
+            MultipleEmployments();
             Job("tblUser_Employment", 9, 101, 201, 301, 401, 3);
             Job("tblUser_Employment", 9, 102, 202, 301, 401, 1);
             int[] res = new[] { 101, 201, 301, 102 }.Select(role => Resource(null, 9, role, Action(2, 2, 0, "Command", "/bin/true"))).ToArray();
@@ -229,12 +230,28 @@ namespace Tests
         public void JobTable_FollowsMultipleEmploymentsSetting()
         {
             Insert(Db("users"), "tblDts", "nID", 11, "Name", "Cy");
-            Job("tblUser", 11, 100, 200, 300, 400, 3);
+            Job("tblUser_Employment", 11, 100, 200, 300, 400, 3);
             Cycle();
             Assert.Null(Field("users", 11, "Status"));
-            Db("config").Execute("UPDATE [tblDts] SET [Value] = '1' WHERE [nID] = @p0", (int)ConfigurationItemManager.Setting.MULTIPLE_EMPLOYMENTS_ENABLED);
+            MultipleEmployments();
             Cycle();
             Assert.Equal(3, Field("users", 11, "Status"));
+        }
+
+        [Fact]
+        public void TestMode_OnlyLogsTheActions()
+        {
+            Db("config").Execute("UPDATE [tblDts] SET [Value] = '1' WHERE [nID] = @p0", (int)ConfigurationItemManager.Setting.ACTION_EXEC_MODE);
+            int command = Action(2, 1, 4, "Command", "/bin/echo", "Arguments", "test-mode-ran");
+            Queue(command);
+            Cycle();
+            Assert.Equal(S.Complete, Status(command));
+            Assert.DoesNotContain("test-mode-ran", File.ReadAllText(MqEventLog.LogFile));
+        }
+
+        private void MultipleEmployments()
+        {
+            Db("config").Execute("UPDATE [tblDts] SET [Value] = '1' WHERE [nID] = @p0", (int)ConfigurationItemManager.Setting.MULTIPLE_EMPLOYMENTS_ENABLED);
         }
 
         private static void Hosts(string args)

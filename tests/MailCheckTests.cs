@@ -22,7 +22,7 @@ namespace Tests
 {
     /// <summary>
     /// The mail pass and the range query of 001, against a private dovecot holding the test's own
-    /// mailboxes (users alice, bob and carol, password pw). The Chilkat stand-in is unlocked except
+    /// mailboxes (users alice, bob, carol and dave, password pw). The Chilkat stand-in is unlocked except
     /// where the licence check is the subject.
     /// </summary>
     public sealed class MailCheckTests : IDisposable
@@ -37,7 +37,7 @@ namespace Tests
         {
             _port = TestInstall.FreePort();
             Directory.CreateDirectory(_dir);
-            File.WriteAllText(Path.Combine(_dir, "users"), string.Concat(new[] { "alice", "bob", "carol" }.Select(u => u + ":{PLAIN}pw::::::\n")));
+            File.WriteAllText(Path.Combine(_dir, "users"), string.Concat(new[] { "alice", "bob", "carol", "dave" }.Select(u => u + ":{PLAIN}pw::::::\n")));
             Dovecot("start " + _dir + " " + _port);
             _session = _install.Open();
             Chilkat.Licence.TestUnlocked = true;
@@ -79,6 +79,7 @@ namespace Tests
             Assert.Equal("2", Uid(alice));
             Assert.Contains("Integration for email carol@mail.test is not enabled", Log());
             Assert.All(Seen("alice"), Assert.True);
+            Assert.DoesNotContain(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("\0alice\0pw")), Log());
 
             Append("alice", "a3");
             monitor.Start();
@@ -163,20 +164,33 @@ namespace Tests
         }
 
         [Fact]
-        public void FirstUidIsAfterTheStoredOneElseFromTheTimestampAndNeverBelowOne()
+        public void FirstUidIsAfterTheStoredOneElseTheFirstAtTheTimestampInAnyCulture()
         {
             foreach (string user in new[] { "alice", "bob", "carol" })
             {
                 Append(user, user[0] + "1");
                 Append(user, user[0] + "2");
             }
+            Append("dave", "d1", new DateTimeOffset(2001, 1, 1, 0, 0, 0, TimeSpan.Zero));
+            Append("dave", "d2");
             Integration("alice", lastUid: "1");
-            Integration("bob", stamp: new DateTime(2100, 1, 1));
+            int bob = Integration("bob", stamp: new DateTime(2100, 1, 1));
             int carol = Integration("carol", lastUid: "2");
-            Pass(new MailIntegrationParameters());
-            // carol's search 3:* is answered with her last message, UID 2, which is already processed.
-            Assert.Equal(new[] { "a2 alice@mail.test", "b1 bob@mail.test", "b2 bob@mail.test" }, Posted());
-            Assert.Contains("the first message UID of this timestamp is: 1 for mailbox bob", Log());
+            Integration("dave", stamp: new DateTime(2010, 1, 1));
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            try
+            {
+                Pass(new MailIntegrationParameters());
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+            // carol's search 3:* is answered with her last message, UID 2, which is already processed;
+            // bob has no message at or after his timestamp.
+            Assert.Equal(new[] { "a2 alice@mail.test", "d2 dave@mail.test" }, Posted());
+            Assert.Equal("", Uid(bob));
             Assert.Equal("2", Uid(carol));
         }
 

@@ -48,15 +48,18 @@ namespace MqMailCheck
                 {
                     mailboxProcessor.ProcessEmails(emails, false, true);
                 }
+            }
+            catch (Exception x)
+            {
+                MqEventLog.LogError(x);
+            }
+            finally
+            {
                 if (_imap != null)
                 {
                     _imap.Disconnect();
                 }
             }
-            catch (Exception x)
-            {
-                MqEventLog.LogError(x);
-            }       
         }
 
         /// <summary>
@@ -94,7 +97,7 @@ namespace MqMailCheck
                     blnSuccess = _imap.Login(_integration.Mailbox, oAuth2.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
                 }
 
-                MqEventLog.LogInformation("Trying to log in to :" + _imap.ConnectedToHost + "  " + _imap.SessionLog);
+                MqEventLog.LogInformation("Trying to log in to :" + _imap.ConnectedToHost);
                 if (!blnSuccess)
                 {
                     MqEventLog.LogError("IMAPClient.GetMessages Error from imap:" + _imap.LastErrorText);
@@ -119,6 +122,12 @@ namespace MqMailCheck
                 if (_integrParams.TimestampFirstEmailToProcess != DateTime.MinValue)
                 {
                     uidToFetchFrom = GetUIDOfTimestamp(_imap, _integrParams.TimestampFirstEmailToProcess);                    
+                }
+                // 0: no message is at or after the timestamp, or the lookup failed, so there is
+                // nothing to fetch in this pass.
+                if (uidToFetchFrom == 0)
+                {
+                    return messages;
                 }
 
                 //Get the emails within the range. Do note that the last message will ALSO be retrieved, so we must skip this one if it has already been processed.
@@ -261,7 +270,8 @@ namespace MqMailCheck
 
         /// <summary>
         /// Returns the first UID to search from. When a last UID is stored, that is last + 1.
-        /// Otherwise it comes from the integration timestamp and is never below 1.
+        /// Otherwise it comes from the integration timestamp, and is 0 when no message is at or
+        /// after it.
         /// </summary>
         private int GetUIDToProcess(MqMailIntegration integration, Chilkat.Imap imap)
         {
@@ -277,8 +287,8 @@ namespace MqMailCheck
                 uidToFetchFrom = GetUIDOfTimestamp(imap, integration.TimeStamp);
                 if (uidToFetchFrom == 0)
                 {
-                    //0 is not a valid UID
-                    uidToFetchFrom = 1;
+                    //0 is not a valid UID: no message to process yet
+                    return 0;
                 }
                 MqEventLog.LogInformation("IMAPClient.GetMessages, We will start processing emails for the first time, the first message UID of this " +
                     "timestamp is: " + uidToFetchFrom + " for mailbox " + integration.Mailbox, MqEventLog.EventLogLevel.Verbose);
@@ -302,7 +312,7 @@ namespace MqMailCheck
             {
                 Chilkat.MessageSet chilkatEmailMessageSet = null;
                 // IMAP search dates take the dd-MMM-yyyy form, for example 05-Mar-2021.
-                chilkatEmailMessageSet = imap.Search("SINCE \"" + emailTimestamp.ToLocalTime().ToString("dd-MMM-yyyy") + "\"", true);
+                chilkatEmailMessageSet = imap.Search("SINCE \"" + emailTimestamp.ToLocalTime().ToString("dd-MMM-yyyy", System.Globalization.CultureInfo.InvariantCulture) + "\"", true);
 
                 if (imap.LastMethodSuccess)
                 {
@@ -430,16 +440,19 @@ namespace MqMailCheck
                     }
                 }
 
+            }
+            catch (Exception x)
+            {
+                MqEventLog.LogError(x);
+            }
+            finally
+            {
                 //Disconnect.
                 if (_imap != null)
                 {
                     _imap.Disconnect();
                 }
             }
-            catch (Exception x)
-            {
-                MqEventLog.LogError(x);
-            }            
             return messages;
         }
 

@@ -49,10 +49,11 @@ namespace MqMailCheck
 
         private void ProcessMailForAllProjects()
         {
+            MqCensusSessionCore session = null;
             try
             {                
                 MqEventLog.LogInformation("IncomingMailMonitor.ProcessMailForAllProjects, Process all projects ");
-                MqCensusSessionCore session = new MqCensusSessionCore();
+                session = new MqCensusSessionCore();
                 VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
 
                 // Every project shares one trusted service session. If it fails to open, the pass
@@ -93,6 +94,7 @@ namespace MqMailCheck
             catch (Exception x)
             {                
                 MqEventLog.LogError(x);
+                session?.CloseSession();
             }
         }
 

@@ -287,11 +287,10 @@ namespace MqHRITActionExec
             try
             {
                 ExecutableActions.ExecuteMode setting = (ExecutableActions.ExecuteMode)session.Settings.GetSettingValueL(ConfigurationItemManager.Setting.ACTION_EXEC_MODE);
-                // Test mode is raised to Live here, so actions started by this cycle always run in
-                // Live mode.
+                // Test mode runs the cycle as Simulate, so no action started by it does its work.
                 if (setting == ExecutableActions.ExecuteMode.Test)
                 {
-                    setting = ExecutableActions.ExecuteMode.Live;
+                    setting = ExecutableActions.ExecuteMode.Simulate;
                 }
                 foreach (VNAction action in actions)
                 {
@@ -545,13 +544,13 @@ namespace MqHRITActionExec
         private string GetJobTable(MqCensusSessionCore session)
         {
             string setting = new ConfigurationItemManager(session).GetSettingValue(ConfigurationItemManager.Setting.MULTIPLE_EMPLOYMENTS_ENABLED);
-            // A setting of exactly "1" selects tblUser; any other value, including a missing one,
-            // selects tblUser_Employment.
+            // A setting of exactly "1" (several jobs a user) selects tblUser_Employment; any other
+            // value, including a missing one, selects tblUser.
             if (setting == "1")
             {
-                return "tblUser";
+                return "tblUser_Employment";
             }
-            return "tblUser_Employment";
+            return "tblUser";
         }
     }
 }

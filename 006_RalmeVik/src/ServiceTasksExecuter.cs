@@ -27,6 +27,7 @@ namespace RalmeVik
         /// </summary>
         public void ExecuteAll()
         {
+            MqCensusSessionCore session = null;
             try
             {
                 // A run that starts while another is in progress is only logged and skipped.
@@ -35,7 +36,7 @@ namespace RalmeVik
                     _isRunning = true;
                     MqEventLog.LogInformation("Start ExecuteAll. Running Application Setup Tasks");
                     RunApplicationSetupTasks();
-                    MqCensusSessionCore session = new MqCensusSessionCore();
+                    session = new MqCensusSessionCore();
 
                     VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                     // Every import step depends on this trusted session. If it does not open, the
@@ -103,8 +104,8 @@ namespace RalmeVik
                         MqEventLog.LogInformation("Running the User Maintenance Tasks");
                         UserMaintenanceTasks(session);
                     }
-                    // If an exception escapes, CloseSession is not reached; only the running flag
-                    // is reset in the catch.
+                    // If an exception escapes, the catch closes the session and resets the running
+                    // flag.
                     session.CloseSession();
                     _isRunning = false;
                     MqEventLog.LogInformation("End RalmeVik.ExecuteAll", MqEventLog.EventLogLevel.MonitorDebugLvl6);
@@ -117,6 +118,7 @@ namespace RalmeVik
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                session?.CloseSession();
                 _isRunning = false;
             }
         }
@@ -176,13 +178,19 @@ namespace RalmeVik
                 Task impTask = Task.Run(() =>
                 {
                     MqCensusSessionCore session = new MqCensusSessionCore();
-                    VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, TRUSTED_CONNECT_PASSWORD))
+                    try
                     {
-                        ExcelImporter importer = new ExcelImporter(session);
-                        importer.ImportUsers("");
+                        VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                        if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, TRUSTED_CONNECT_PASSWORD))
+                        {
+                            ExcelImporter importer = new ExcelImporter(session);
+                            importer.ImportUsers("");
+                        }
                     }
-                    session.CloseSession();
+                    finally
+                    {
+                        session.CloseSession();
+                    }
                 });
                 impTask.Wait();
             }
@@ -199,13 +207,19 @@ namespace RalmeVik
                 Task impTask = Task.Run(() =>
                 {
                     MqCensusSessionCore session = new MqCensusSessionCore();
-                    VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                    if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, TRUSTED_CONNECT_PASSWORD))
+                    try
                     {
-                        ExcelImporter importer = new ExcelImporter(session);
-                        importer.ImportAssets(false, "");
+                        VNLogonInfoFile logonInfo = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                        if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, TRUSTED_CONNECT_PASSWORD))
+                        {
+                            ExcelImporter importer = new ExcelImporter(session);
+                            importer.ImportAssets(false, "");
+                        }
                     }
-                    session.CloseSession();
+                    finally
+                    {
+                        session.CloseSession();
+                    }
                 });
                 impTask.Wait();
             }

@@ -42,6 +42,7 @@ namespace Chilkat
         public bool LastMethodSuccess { get; private set; }
         public string LastErrorText { get; private set; } = "";
         public string ConnectedToHost => _client != null && _client.IsConnected ? _host : "";
+        /// <summary>The raw exchange with the server, logins included.</summary>
         public string SessionLog => _log == null ? "" : Encoding.UTF8.GetString(_log.ToArray());
 
         /// <summary>Refuses every code: no licence can be validated here.</summary>
@@ -56,7 +57,7 @@ namespace Chilkat
         {
             Close();
             _log = KeepSessionLog ? new MemoryStream() : null;
-            _client = _log == null ? new ImapClient() : new ImapClient(new ProtocolLogger(_log, true));
+            _client = _log == null ? new ImapClient() : new ImapClient(new ProtocolLogger(_log, true) { RedactSecrets = false });
             _client.ServerCertificateValidationCallback = (s, c, h, e) => true;
             _client.CheckCertificateRevocation = false;
             if (!string.IsNullOrEmpty(HttpProxyHostname))
