@@ -113,6 +113,16 @@ namespace Tests
             answer = JObject.Parse(Text("MSAuth/SyncAll"));
             Assert.False((bool)answer["Result"]);
             Assert.Equal("error on SyncAll", (string)answer["Message"]);
+            string ini = Path.Combine(_site.Install.Root, "ServiceLogon.ini");
+            File.Move(ini, ini + ".off");
+            try
+            {
+                Assert.False((bool)JObject.Parse(Text("MSAuth/SyncAll"))["Result"]);
+            }
+            finally
+            {
+                File.Move(ini + ".off", ini);
+            }
         }
 
         [Fact]
@@ -143,7 +153,7 @@ namespace Tests
             Uri authorize = new Uri(Location("MSAuth/Mail/" + Azure));
             Assert.Equal("https://login.microsoftonline.com/contoso/oauth2/v2.0/authorize", authorize.GetLeftPart(UriPartial.Path));
             Assert.Contains("client_id=azure-app&redirect_uri=" + Uri.EscapeDataString(_session.PublicURL() + "MSAuth/mail_step2/"), authorize.Query);
-            Assert.EndsWith("&state=" + Azure, authorize.Query);
+            Assert.Matches("&state=" + Azure + "\\.[0-9A-F]{32}$", authorize.Query);
             Assert.Equal("/connect/AzureAD/NotEnabled.htm", Location("MSAuth/Mail/415"));
         }
 
@@ -151,7 +161,9 @@ namespace Tests
         public void MailStep2RefreshesTheRecordsTokenAfterTheUnreachableExchange()
         {
             int id = Record("old", DateTime.Now.AddHours(1));
-            Location("MSAuth/Mail_step2?state=" + id + "&code=abc");
+            Assert.Equal("/connect/AzureAD/NotEnabled.htm", Location("MSAuth/Mail_step2?state=" + id + "&code=abc"));
+            Assert.Equal("old", Value(id, F.AccessToken));
+            Location("MSAuth/Mail_step2?" + new Uri(Location("MSAuth/Mail/" + id)).Query.Split('&').Last() + "&code=abc");
             Assert.NotEqual("old", Value(id, F.AccessToken));
             Assert.Contains("mail_step3: start", _site.Log);
             Assert.Contains("mail_step2 new token received:True", _site.Log);
@@ -174,18 +186,22 @@ namespace Tests
         [Fact]
         public void GSuiteTokensExampleStoresReadsDeletesAndClears()
         {
-            int rule = _config.Records.Add(new FieldValueCollection(_config));
-            ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Examples.exe") + " gsuite-tokens " + rule + " ann") { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["VN_INSTALL_DIR"] = _site.Install.Root;
-            using (Process p = Process.Start(psi))
+            int google = _config.Records.Add(new FieldValueCollection(_config));
+            Set(google, F.Item_Type, 4, F.Entity_Type, (int)ImportRule.ImportEntityType.Time, F.Source_System, (int)ImportRule.SourceSystemType.Google);
+            foreach (int rule in new[] { google, 0 })
             {
-                string[] lines = p.StandardOutput.ReadToEnd().Split('\n');
-                string token = lines[0].Split(' ')[1].TrimEnd(',');
-                Assert.StartsWith("access-", token);
-                Assert.Equal("stored: " + token + ", oauth_state state-1", lines[0]);
-                Assert.Equal("new session: " + token + ", oauth_state (none)", lines[1]);
-                Assert.Equal("deleted and cleared: " + token, lines[2]);
-                Assert.Equal("token cleared: (none)", lines[3]);
+                ProcessStartInfo psi = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Examples.exe") + " gsuite-tokens " + rule + " ann") { UseShellExecute = false, RedirectStandardOutput = true };
+                psi.EnvironmentVariables["VN_INSTALL_DIR"] = _site.Install.Root;
+                using (Process p = Process.Start(psi))
+                {
+                    string[] lines = p.StandardOutput.ReadToEnd().Split('\n');
+                    string token = lines[0].Split(' ')[1].TrimEnd(',');
+                    Assert.StartsWith("access-", token);
+                    Assert.Equal("stored: " + token + ", oauth_state state-1", lines[0]);
+                    Assert.Equal("new session: " + token + ", oauth_state (none)", lines[1]);
+                    Assert.Equal("deleted and cleared: " + token, lines[2]);
+                    Assert.Equal("token cleared: (none)", lines[3]);
+                }
             }
         }
 

@@ -127,10 +127,12 @@ namespace GSuiteAPI
                         item.Value = jsonValueToStore;
                     }
                     // This mirrors the "oauth_" rule in GetAsync. Each non-"oauth_" store
-                    // overwrites the single saved field, so the last value written wins.
+                    // overwrites the single saved field, so the last value written wins; a value
+                    // that could not be saved fails the store.
                     if (!key.Contains("oauth_"))
                     {
-                        SaveTokenToDB(jsonValueToStore);
+                        if (!SaveTokenToDB(jsonValueToStore))
+                            throw new InvalidOperationException("The token was not saved to the integration record " + _integrationRecID);
                     }
                 }
 
@@ -161,16 +163,15 @@ namespace GSuiteAPI
         {
             var returnValue = "";
             ImportRule googleConfig = null;
+            MqCensusSessionCore mySession = new MqCensusSessionCore();
 
             try
             {
 
-                MqCensusSessionCore mySession = new MqCensusSessionCore();
                 var logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 mySession.OpenTrustedSession(logonFile.User, logonFile.CenSessionFile, "<trusted-session-key>");
 
-                // An id of 0 picks the first Google time-import rule. SaveTokenToDB looks up the
-                // rule by _integrationRecID only.
+                // An id of 0 picks the first Google time-import rule, as SaveTokenToDB does.
                 if (integrationRecordID != 0)
                     googleConfig = ImportRuleCollection.Get(integrationRecordID, mySession);
                 else
@@ -182,12 +183,15 @@ namespace GSuiteAPI
                     returnValue = MqCenUtils.IfNull(googleConfig.DtsRecord.GetFieldValue(ConfigurationItem.DtsFields.Configuration.ID));
                     MqEventLog.LogInformation("GSuiteDataStore.GetTokenFromDB, token value retrieved", MqEventLog.EventLogLevel.Report);
                 }
-                mySession.CloseSession();
             }
 
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+            }
+            finally
+            {
+                mySession.CloseSession();
             }
 
             return returnValue;
@@ -196,16 +200,16 @@ namespace GSuiteAPI
         private bool SaveTokenToDB(string token)
         {
             bool returnValue = false;
+            MqCensusSessionCore mySession = new MqCensusSessionCore();
             try
             {
                 MqEventLog.LogInformation("Updating the Google config token", MqEventLog.EventLogLevel.Report);
-                MqCensusSessionCore mySession = new MqCensusSessionCore();
                 var logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
                 mySession.OpenTrustedSession(logonFile.User, logonFile.CenSessionFile, "<trusted-session-key>");
 
                 ImportRule googleConfig = null;
 
-                googleConfig = ImportRuleCollection.Get(_integrationRecID, mySession);
+                googleConfig = _integrationRecID != 0 ? ImportRuleCollection.Get(_integrationRecID, mySession) : ImportRuleCollection.GetFirst(ImportRule.ImportEntityType.Time, ImportRule.SourceSystemType.Google, mySession);
 
                 // If no rule matches the id, nothing is saved and the method returns false.
                 if (googleConfig != null)
@@ -215,11 +219,14 @@ namespace GSuiteAPI
                     fvc.Add(ConfigurationItem.DtsFields.Configuration, token, "");
                     returnValue = googleConfig.DtsRecord.Update(fvc, false);
                 }
-                mySession.CloseSession();
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+            }
+            finally
+            {
+                mySession.CloseSession();
             }
 
             return returnValue;

@@ -31,6 +31,8 @@ namespace ServiceCensusCore.Controllers
 
         private const string SESSION_PASSWORD = "SESSION_PASSWORD_PLACEHOLDER";
 
+        private const string MAIL_STATE_COOKIE = "MailState";
+
 
         private static bool ExchangeCodeForToken(string uri, string body, Chilkat.JsonObject jsonToken)
         {
@@ -111,10 +113,17 @@ namespace ServiceCensusCore.Controllers
                         }
 
                     }
+                    else
+                    {
+                        retunValue.Result = false;
+                        retunValue.Message = "error on SyncAll";
+                    }
                 }
                 catch (Exception exception)
                 {
                     MqEventLog.LogError(exception);
+                    retunValue.Result = false;
+                    retunValue.Message = "error on SyncAll";
                 }
                 
 
@@ -269,7 +278,10 @@ namespace ServiceCensusCore.Controllers
                         http.AddParam("redirect_uri", redirect_uri);
                         http.AddParam("response_type", "code");
                         http.AddParam("scope", "openid profile offline_access https://outlook.office.com/IMAP.AccessAsUser.All  https://outlook.office.com/SMTP.Send");
-                        string state = id.ToString();
+                        byte[] nonce = new byte[16];
+                        System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(nonce);
+                        string state = id + "." + BitConverter.ToString(nonce).Replace("-", "");
+                        Response.Cookies.Add(new HttpCookie(MAIL_STATE_COOKIE, state) { HttpOnly = true });
                         http.AddParam("state", state);
 
                         string auth_url = string.Format(MICROSOFT_LOGIN, nameValues.GetValueS(DtsFields.TenantID)) + "authorize?" + http.GetUrlEncodedParams();
@@ -307,10 +319,10 @@ namespace ServiceCensusCore.Controllers
                 int sendingId = 0;
                 string state = "";
 
-                if (!string.IsNullOrEmpty(Request["state"]))
+                if (!string.IsNullOrEmpty(Request["state"]) && Request["state"] == Request.Cookies[MAIL_STATE_COOKIE]?.Value)
                 {
                     state = Request["state"];
-                    int.TryParse(state, out sendingId);
+                    int.TryParse(state.Split('.')[0], out sendingId);
                     MqEventLog.LogInformation("State:" + state + " id:" + sendingId, MqEventLog.EventLogLevel.ALWAYS);
                 }
 
@@ -361,7 +373,7 @@ namespace ServiceCensusCore.Controllers
                             {
                                 MqEventLog.LogInformation("Step3 ok, now starting to save, sendingid:" + sendingId);
                                 System.Web.Mvc.ActionResult r = SaveToken(sendingId, token, project, cirsResult);
-                                result = r;
+                                result = r ?? result;
                             }
 
                             Oauth2 o = new Oauth2();
@@ -416,7 +428,7 @@ namespace ServiceCensusCore.Controllers
                     {
                         if (GetUDIToken(record, out AccessToken token))
                         {
-                            result = SaveToken(id, token, project, cirsResult, DtsFields.Configuration);
+                            result = SaveToken(id, token, project, cirsResult, DtsFields.Configuration) ?? result;
 
 
                         }

@@ -22,6 +22,7 @@ namespace ServiceCensusCore.Controllers
 		{
 			string redirectTo = "";
 			string qsToUse = "";
+			MqCensusSessionCore sess = new MqCensusSessionCore ();
 
 			try
 			{
@@ -32,7 +33,6 @@ namespace ServiceCensusCore.Controllers
 
 				if ( wvURL.ViewName != "")
 				{
-					MqCensusSessionCore sess = new MqCensusSessionCore ();
 					VNLogonInfoFile logonInfo = new VNLogonInfoFile (VNLogonInfoFile.GetServiceLogonInfoFile ());
 					if ( sess.OpenTrustedSession (logonInfo.User,logonInfo.CenSessionFile,TRUSTED_SESSION_TOKEN ))
 					{
@@ -84,8 +84,6 @@ namespace ServiceCensusCore.Controllers
 						{
 							MqEventLog.LogWarning("No token was found");
 						}
-
-						sess.CloseSession();
 					}
                     else
                     {
@@ -100,6 +98,10 @@ namespace ServiceCensusCore.Controllers
 			catch (Exception ex)
 			{
 				MqEventLog.LogError(ex);
+			}
+			finally
+			{
+				sess.CloseSession();
 			}
 
 			if ( redirectTo == "")
@@ -120,11 +122,11 @@ namespace ServiceCensusCore.Controllers
 		public string GetNextVD(string username)
 		{
 			string retValue = "connect";
+			MqCensusSessionCore sess = new MqCenCore.MqCensusSessionCore ();
 			try
 			{
 				MqEventLog.LogInformation($"URLDispatcher.GetVD, User:{username}");
 
-				MqCensusSessionCore sess = new MqCenCore.MqCensusSessionCore ();
 				VNLogonInfoFile logonInfo = new VNLogonInfoFile (VNLogonInfoFile.GetServiceLogonInfoFile ());
 				if ( sess.OpenTrustedSession (logonInfo.User,logonInfo.CenSessionFile,TRUSTED_SESSION_TOKEN ))
 				{
@@ -141,6 +143,10 @@ namespace ServiceCensusCore.Controllers
 			catch (Exception ex)
 			{
 				MqEventLog.LogError(ex);
+			}
+			finally
+			{
+				sess.CloseSession();
 			}
 			return retValue;
 		}

@@ -30,6 +30,7 @@ namespace ServiceCensusCore.Controllers
 
 					Field fld = proj.Fields.GetField(request.fieldGID, true);
 					retValue = proj.Records.GetIDFromURL(strURL, fld);
+					proj.Close();
 
 					if (retValue != 0)
 						break;
@@ -40,6 +41,7 @@ namespace ServiceCensusCore.Controllers
 				}
 				tryID++;
 			}
+			WebSessionProxy.OnEndRequest(Request);
 
 			MqEventLog.LogInformation("CustomerDTSRecordID" + retValue.ToString());
 			return retValue;

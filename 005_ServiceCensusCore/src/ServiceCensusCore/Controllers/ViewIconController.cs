@@ -88,27 +88,31 @@ namespace ServiceCensusCore.Controllers
 				int typeID = GetTypeID();
 
 				ViewDisplayPic viewDisplayPic;
-				if (_defaultViewIcons.Exists(x => x.ViewID == viewID) && typeID == 0)
+				lock (_defaultViewIcons)
 				{
-					viewDisplayPic = _defaultViewIcons.Find(x => x.ViewID == viewID);
-				}
-				else
-				{
-					MqEventLog.LogInformation("Getting view icon for " + viewID + " from DB");
-					MqCensusSessionCore sess = WebSessionProxy.Get(Request);
-					VNProject vnProj = sess.Projects.Get(project);
-
-					vnProj.Open();
-
-					DisplayPic dp = new DisplayPic(vnProj, 0, viewID, typeID, _defaultViewIcons);
-
-					viewDisplayPic = dp.AltPath();
-					if (viewDisplayPic.Path == "")
+					if (_defaultViewIcons.Exists(x => x.ViewID == viewID) && typeID == 0)
 					{
-						viewDisplayPic = dp.DefaultPath();
+						viewDisplayPic = _defaultViewIcons.Find(x => x.ViewID == viewID);
 					}
+					else
+					{
+						MqEventLog.LogInformation("Getting view icon for " + viewID + " from DB");
+						MqCensusSessionCore sess = WebSessionProxy.Get(Request);
+						VNProject vnProj = sess.Projects.Get(project);
 
-					WebSessionProxy.OnEndRequest(Request);
+						vnProj.Open();
+
+						DisplayPic dp = new DisplayPic(vnProj, 0, viewID, typeID, _defaultViewIcons);
+
+						viewDisplayPic = dp.AltPath();
+						if (viewDisplayPic.Path == "")
+						{
+							viewDisplayPic = dp.DefaultPath();
+						}
+
+						vnProj.Close();
+						WebSessionProxy.OnEndRequest(Request);
+					}
 				}
 
 				retValue = GetIconAction(viewDisplayPic);
@@ -117,6 +121,7 @@ namespace ServiceCensusCore.Controllers
 			{
 				MqEventLog.LogError(ex);
 				retValue = Redirect(defaultIconPath);
+				WebSessionProxy.Close(Request);
 			}
 
 			return retValue;
@@ -132,19 +137,22 @@ namespace ServiceCensusCore.Controllers
 			{
 				ViewDisplayPic viewDisplayPic;
 
-				if (_uploadedIcons.Count == 0)
+				lock (_uploadedIcons)
 				{
-					ViewIconCache cache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
-					cache.PreloadAllIcons();
-				}
+					if (_uploadedIcons.Count == 0)
+					{
+						ViewIconCache cache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
+						cache.PreloadAllIcons();
+					}
 
-				if (_uploadedIcons.Exists(x => x.ProjectID == project && x.RecordID == id))
-				{
-					viewDisplayPic = _uploadedIcons.Find(x => x.ProjectID == project && x.RecordID == id);
-				}
-				else
-				{
-					viewDisplayPic = GetDisplayPic(project, id);
+					if (_uploadedIcons.Exists(x => x.ProjectID == project && x.RecordID == id))
+					{
+						viewDisplayPic = _uploadedIcons.Find(x => x.ProjectID == project && x.RecordID == id);
+					}
+					else
+					{
+						viewDisplayPic = GetDisplayPic(project, id);
+					}
 				}
 				retValue = GetIconAction(viewDisplayPic);
 			}
@@ -193,6 +201,7 @@ namespace ServiceCensusCore.Controllers
 
 			ViewDisplayPic viewDisplayPic = dp.Get();
 
+			vnProj.Close();
 			WebSessionProxy.OnEndRequest(Request);
 
 			return viewDisplayPic;
@@ -204,28 +213,31 @@ namespace ServiceCensusCore.Controllers
 			string iconIDs = "";
 			try
 			{
-				if ( _uploadedIcons.Count == 0)
+				lock (_uploadedIcons)
 				{
-					ViewIconCache cache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
-					cache.PreloadAllIcons();
-				}
-
-				if (_uploadedIcons.Count > 0)
-				{
-					List<ViewDisplayPic> iconRecs = _uploadedIcons.FindAll(x => x.ProjectID == project);
-
-					if (iconRecs != null)
+					if ( _uploadedIcons.Count == 0)
 					{
-						List<int> idsFound = new List<int>();
-						foreach ( ViewDisplayPic icon in iconRecs)
-						{
-							if ( !(idsFound.Exists(x => x == icon.RecordID)))
-							{
-								idsFound.Add(icon.RecordID);
-							}
-						}
+						ViewIconCache cache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
+						cache.PreloadAllIcons();
+					}
 
-						iconIDs = String.Join(";", idsFound);
+					if (_uploadedIcons.Count > 0)
+					{
+						List<ViewDisplayPic> iconRecs = _uploadedIcons.FindAll(x => x.ProjectID == project);
+
+						if (iconRecs != null)
+						{
+							List<int> idsFound = new List<int>();
+							foreach ( ViewDisplayPic icon in iconRecs)
+							{
+								if ( !(idsFound.Exists(x => x == icon.RecordID)))
+								{
+									idsFound.Add(icon.RecordID);
+								}
+							}
+
+							iconIDs = String.Join(";", idsFound);
+						}
 					}
 				}
 			}

@@ -58,6 +58,7 @@ namespace ServiceCensusCore.Controllers
 			catch (Exception er)
 			{
 				MqEventLog.LogError(er);
+				WebSessionProxy.Close(Request);
 				return Content("");
 			}
 		}

@@ -65,7 +65,10 @@ namespace Entities
 		/// </summary>
 		public ViewDisplayPic DefaultPath()
 		{
-			return _defaultViewIcons.Find(x => x.ViewID == _viewID) ?? Load(_project.Session.Census, "[RecordID] = 0 AND [ViewID] = @p0 AND [TypeID] = 0", _viewID).FirstOrDefault() ?? new ViewDisplayPic { ViewID = _viewID };
+			lock (_defaultViewIcons)
+			{
+				return _defaultViewIcons.Find(x => x.ViewID == _viewID) ?? Load(_project.Session.Census, "[RecordID] = 0 AND [ViewID] = @p0 AND [TypeID] = 0", _viewID).FirstOrDefault() ?? new ViewDisplayPic { ViewID = _viewID };
+			}
 		}
 
 		/// <summary>
