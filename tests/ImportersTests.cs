@@ -97,13 +97,15 @@ namespace Tests
             using (TestInstall install = new TestInstall())
             {
                 MqCensusSessionCore session = install.Open();
-                Workbook(Path.Combine(install.Root, "DataExport", "Users.xlsx"), "User Name|Last Name", "jdoe|Doe", "|Nameless", "rroe|Roe");
+                // The rule maps a Location column that this workbook lacks; the organization is still made.
+                Workbook(Path.Combine(install.Root, "DataExport", "Users.xlsx"), "User Name|Last Name|Organization", "jdoe|Doe|Music", "|Nameless|", "rroe|Roe|");
                 for (int run = 1; run <= 2; run++)
                 {
                     Set(session, 413, F.Run_Now, 1);
                     new ExcelImporter(session).ImportUsers("");
                 }
                 Assert.Equal(2, Rows(session, VNProject.ProjTemplate.UserManager, "Name").Rows.Count);
+                Assert.Equal(new OrganizationCollection(session).Get("Music")?.ID.ToString(), Value(Rows(session, VNProject.ProjTemplate.UserManager, "Name", "Organization"), "jdoe", "Organization"));
                 Assert.Equal(2, File.ReadAllLines(MqEventLog.LogFile).Count(l => l.Contains("\tWarning\tUserImportRule.Import: a row without a user name is skipped")));
             }
         }

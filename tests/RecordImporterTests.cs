@@ -63,13 +63,13 @@ namespace Tests
             }
 
             /// <summary>
-            /// Starts a run and waits for its end line in the log, as the examples do; gives what it logged.
+            /// Starts a run on another thread and waits (60 s at most) for its end line in the log, as the examples do; gives what it logged.
             /// </summary>
             public string Run(Action<MqCensusSessionCore> start, string end)
             {
                 long from = File.Exists(MqEventLog.LogFile) ? new FileInfo(MqEventLog.LogFile).Length : 0;
-                start(Session);
-                for (int i = 0; i < 600; i++, Thread.Sleep(100))
+                System.Threading.Tasks.Task.Run(() => start(Session));
+                for (Stopwatch w = Stopwatch.StartNew(); w.Elapsed.TotalSeconds < 60; Thread.Sleep(100))
                 {
                     using (FileStream fs = new FileStream(MqEventLog.LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
@@ -106,7 +106,7 @@ namespace Tests
             public void PowerSchoolData()
             {
                 Write("powerschool/district.json", new { id = 1, name = "Springfield Unified", uuid = "u-1" });
-                Write("powerschool/schools.json", new[] { School(1, "Lincoln High", "Springfield"), School(2, "Adams Middle", "Capital City") });
+                Write("powerschool/schools.json", new[] { School(1, "Lincoln High", "Springfield"), School(2, "Adams Middle", "Springfield") });
                 Write("powerschool/staff.json", new[] { Staff(11, "dstone", "Stone", 0, 2), Staff(12, "mkeller", "Keller", 1, 1) });
                 Write("powerschool/students.json", new[] { Student(101, "bcarter", "A", 1, "bcarter@x.org", "Keller"), Student(102, "nmorris", "I", 2, "nmorris@x.org", ""),
                     Student(103, "mvance", "A", 1, null, "Keller"), Student(104, "rwells", "A", 2, "rwells@x.org", "Nobody") });
@@ -160,18 +160,19 @@ namespace Tests
         {
             using (Roster r = new Roster())
             {
-                r.Write("oneroster/schools.json", new[] { new { sourceId = "sch-1", name = "North Elementary", metadata = new { city = "Springfield" } }, new { sourceId = "sch-2", name = "South Middle", metadata = new { city = "Shelbyville" } } });
+                r.Write("oneroster/schools.json", new[] { new { sourceId = "sch-1", name = "North Elementary", metadata = new { city = "Springfield" } }, new { sourceId = "sch-2", name = "South Middle", metadata = new { city = "Springfield" } } });
                 r.Write("oneroster/users.json", new object[] {
                     new { sourceId = "t-1", role = "teacher", username = "asmith", familyName = "Smith", email = "asmith@x.org", orgs = new[] { new { sourceId = "sch-1" } } },
-                    new { sourceId = "s-1", role = "student", username = "cbrown", familyName = "Brown", email = "cbrown@x.org", metadata = new { homeroom = "Smith" }, orgs = new[] { new { sourceId = "sch-1" } } },
+                    new { sourceId = "s-1", role = "student", username = "cbrown", familyName = "Brown", email = "cbrown@x.org", password = "Pw-cbrown", metadata = new { homeroom = "Smith" }, orgs = new[] { new { sourceId = "sch-1" } } },
                     new { sourceId = "s-2", role = "student", username = "fblack", familyName = "Black", email = "fblack@x.org", orgs = new[] { new { sourceId = "sch-2" } } } });
                 ImportRule rule = r.AddRule(ImportRule.SourceSystemType.ONEROSTER, "or-s", OR_MAP);
-                r.Run(s => new OneRosterConnector().ImportUsers(s), "ImportUsers: End");
+                // The stand-in ends each list with an empty page; the run must end there (within Run's time limit).
+                Assert.DoesNotContain("Pw-cbrown", r.Run(s => new OneRosterConnector().ImportUsers(s), "ImportUsers: End"));
 
                 Dictionary<string, DataRow> users = r.Users();
                 Assert.Equal(3, users.Count);
                 Assert.Equal("USA > Springfield > North Elementary", r.Location(users["cbrown"]));
-                Assert.Equal("USA > Shelbyville > South Middle", r.Location(users["fblack"]));
+                Assert.Equal("USA > Springfield > South Middle", r.Location(users["fblack"]));
                 Assert.Equal("", VNDataRow.Get(users["cbrown"], "Homeroom_Teacher"));
                 Assert.Equal("Students", r.Groups(users["cbrown"]));
                 Assert.Equal(1, users["cbrown"].GetL("Category"));
@@ -180,11 +181,11 @@ namespace Tests
                 Assert.Equal("s-1", VNDataRow.Get(users["cbrown"], "ExternalID"));
                 Assert.Equal(3, rule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.Last_Run_Count));
                 Assert.NotEqual(DateTime.MinValue, rule.DtsRecord.GetFieldValueD(ConfigurationItem.DtsFields.Last_Run));
-                Assert.Equal(6, r.Count("tblLocations"));
+                Assert.Equal(4, r.Count("tblLocations"));
 
                 SetConfig(r.Session, rule.ID, ConfigurationItem.DtsFields.Run_Now, 1);
                 r.Run(s => new OneRosterConnector().ImportUsers(s), "ImportUsers: End");
-                Assert.Equal(6, r.Count("tblLocations"));
+                Assert.Equal(4, r.Count("tblLocations"));
                 Assert.Equal(3, r.Users().Count);
             }
         }
@@ -233,6 +234,9 @@ namespace Tests
                 Assert.Equal("101", VNDataRow.Get(users["bcarter"], "Bus_Route"));
                 Assert.Equal("Students", r.Groups(users["bcarter"]));
                 Assert.Equal("", VNDataRow.Get(users["rwells"], "Homeroom_Teacher"));
+                Assert.Equal(4, r.Count("tblLocations"));
+                // The run closes its connections: none to the server is left open (state 01 in /proc/net/tcp).
+                Assert.DoesNotContain(File.ReadAllLines("/proc/net/tcp"), l => l.Contains(new Uri(r.Url).Port.ToString("X4") + " 01 "));
             }
         }
 
@@ -273,10 +277,10 @@ namespace Tests
             {
                 r.PowerSchoolData();
                 r.Write("oneroster/schools.json", new[] { new { sourceId = "sch-1", name = "North Elementary", metadata = new { city = "Springfield" } } });
-                r.AddRule(ImportRule.SourceSystemType.ONEROSTER, "bad", OR_MAP);
-                r.AddRule(ImportRule.SourceSystemType.PowerSchool, "bad", PS_MAP);
+                ImportRule[] rules = { r.AddRule(ImportRule.SourceSystemType.ONEROSTER, "bad", OR_MAP), r.AddRule(ImportRule.SourceSystemType.PowerSchool, "bad", PS_MAP) };
                 Assert.Contains("authToken received=False", r.Run(s => new OneRosterConnector().ImportUsers(s), "ImportUsers: End"));
-                Assert.Contains("System.Exception: Unauthorized", r.Run(s => new PowerSchoolConnector().ImportUsers(s), string.Format(PS_END, "ImportUsers")));
+                r.Run(s => new PowerSchoolConnector().ImportUsers(s), string.Format(PS_END, "ImportUsers"));
+                Assert.All(rules, rule => Assert.Equal(DateTime.MinValue, rule.DtsRecord.GetFieldValueD(ConfigurationItem.DtsFields.Last_Run)));
                 Assert.Empty(r.Users());
                 Assert.Equal(0, r.Count("tblLocations") + r.Count("tblOrganizations"));
             }
@@ -307,8 +311,12 @@ namespace Tests
                 Assert.False(t.Columns.Contains("name"));
 
                 Sample sample = new Sample { Number = 7, Date = new DateTime(2024, 1, 2), Tags = new List<string> { "a", "b" }, Text = "x", Big = 5 };
-                DataRow row = new ImportToDataTableConverter().Convert(new List<Sample> { sample }, AddRule(s, ImportRule.SourceSystemType.PowerSchool, "2001=Text")).Rows[0];
-                Assert.Equal(new object[] { "7", sample.Date.ToShortDateString(), "a", "x", DBNull.Value, "" }, new[] { "Number", "Date", "Tags", "Text", "Big", "Missing" }.Select(c => row[c]));
+                ImportRule textRule = AddRule(s, ImportRule.SourceSystemType.PowerSchool, "2001=Text");
+                DataRow row = new ImportToDataTableConverter().Convert(new List<Sample> { sample }, textRule).Rows[0];
+                Assert.Equal(new object[] { "7", sample.Date.ToShortDateString(), "a", "x", "5", "" }, new[] { "Number", "Date", "Tags", "Text", "Big", "Missing" }.Select(c => row[c]));
+                // Nested: dates and numbers are values, not types to descend into; a list gives its first item.
+                row = new ImportToDataTableConverter { ConvertPropertiesInLowerLevels = true }.Convert(new List<Sample> { sample }, textRule).Rows[0];
+                Assert.Equal(new object[] { "7", sample.Date.ToShortDateString(), "a", "5" }, new[] { "Number", "Date", "Tags.Item", "Big" }.Select(c => row[c]));
                 Assert.Equal(PropertyValueType.CollectionType, ImportToDataTableConverter.GetValueType(new int[0]));
             }
         }

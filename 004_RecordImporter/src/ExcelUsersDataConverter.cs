@@ -29,7 +29,9 @@ namespace RecordImporter
                         // LOCATIONS  - ByName or Level1.ItemName basis
                         // ==================================
                         var mappField = rule.MappedFields.Where(f => f.FieldID == UserAccount.DtsFields.Location.ID).FirstOrDefault();
-                        if (mappField != null)
+                        // A workbook without the mapped location column still gets the rest of its
+                        // conversion.
+                        if (mappField != null && records.Columns.Contains(mappField.ExternalFieldName))
                         {
                             MqEventLog.LogInformation("ExcelUserDataConverter.ConvertAll Before convert, loc value = " 
                                                         + record[mappField.ExternalFieldName].IfNull());

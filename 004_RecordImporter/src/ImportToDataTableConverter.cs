@@ -98,8 +98,9 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// value must not be null. Only an exact Int32, DateTime or String is recognized; long,
-        /// decimal, bool and subclasses fall through to Unknown unless IsList matches first.
+        /// value must not be null. Int32, DateTime and String are recognized exactly; other primitives
+        /// (long, bool, ...) and decimal count as String, and the rest falls through to Unknown
+        /// unless IsList matches first.
         /// </summary>
         public static PropertyValueType GetValueType(object value)
         {
@@ -116,7 +117,7 @@ namespace RecordImporter
             {
                 return PropertyValueType.IntegerType;
             }
-            if (type == typeof(String))
+            if (type == typeof(String) || type.IsPrimitive || type == typeof(decimal))
             {
                 return PropertyValueType.StringType;
             }
@@ -143,7 +144,7 @@ namespace RecordImporter
                 if (!processed)
                 {
                     // If the property is a complex type, iterate recursively.
-                    if (prop.PropertyType != typeof(string) && ConvertPropertiesInLowerLevels == true)
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && ConvertPropertiesInLowerLevels == true)
                     {
                         var lvl2Props = prop.PropertyType.GetProperties();
                         if (lvl2Props != null)
@@ -268,7 +269,7 @@ namespace RecordImporter
 
                     // The grouping_type,scoring_type,pricing_tool_type are each compound objects in Census v202cc.
                     // Product_type is a weird, audit_info also?
-                    if (prop.PropertyType != typeof(string) && ConvertPropertiesInLowerLevels == true)
+                    if (prop.PropertyType != typeof(string) && !prop.PropertyType.IsValueType && ConvertPropertiesInLowerLevels == true)
                     {
                         // It'll be processed recursively.
                         var lvl2Props = prop.PropertyType.GetProperties();

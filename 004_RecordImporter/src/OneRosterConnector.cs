@@ -58,10 +58,12 @@ namespace RecordImporter
                             // the background.
                             if (tskOAuth.Wait(MAX_WAITING_IMPORT_USERS_FROM_OR))
                             {
-                                // An empty token still proceeds to the import, whose requests then
-                                // carry an empty bearer value.
+                                // Without a token (its failure is logged) the rule is skipped and
+                                // not marked as run, as on a timeout.
                                 string authToken = tskOAuth.Result;
                                 MqEventLog.LogInformation("authToken received=" + !string.IsNullOrEmpty(authToken), MqEventLog.EventLogLevel.Informational, "ImportUsers");
+                                if (string.IsNullOrEmpty(authToken))
+                                    continue;
                                 OneRosterImporter importer = new OneRosterImporter(impRule, session, authToken);
                                 // The rule's last-run data is recorded only when the import
                                 // finishes inside the timeout. Import logs its own failures and
@@ -107,13 +109,13 @@ namespace RecordImporter
                 // The relative path below resolves against this base. The base has no trailing
                 // slash, so its last segment "token" is replaced, giving
                 // ".../API/oauth/access_token/".
-                HttpClient client = new HttpClient { BaseAddress = new Uri(strURL + "/API/token") };
+                using HttpClient client = new HttpClient { BaseAddress = new Uri(strURL + "/API/token") };
                 client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", $"Basic {encodedAuth}");
-                var request = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
+                using var request = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
                 string strContent = "grant_type=client_credentials";
 
                 request.Content = new StringContent(strContent, Encoding.UTF8, "application/x-www-form-urlencoded");
-                var res = await client.SendAsync(request).ConfigureAwait(false);
+                using var res = await client.SendAsync(request).ConfigureAwait(false);
                 // On a non-success status strResponse stays "". The deserializer then returns
                 // null, and reading access_token throws into the catch, so the result is "".
                 if (res.IsSuccessStatusCode == true)

@@ -39,7 +39,7 @@ namespace RecordImporter
             try
             {
                 MqEventLog.LogInformation("Getting schools, students and staff", MqEventLog.EventLogLevel.Informational, "Import");
-                HttpClient httpClientOR = GetHttpClient();
+                using HttpClient httpClientOR = GetHttpClient();
                 string strQuery = "";
 
                 // Must run before any page is imported; FinalizeImport below closes it only when
@@ -59,10 +59,9 @@ namespace RecordImporter
                         OneRosterSchoolContainer schools = JsonConvert.DeserializeObject<OneRosterSchoolContainer>(strSchools);
                         if (schools != null)
                         {
-                            // Paging ends on the first page whose school list is absent. A null
-                            // container leaves the flag true, so the loop asks for the next
-                            // offset.
-                            if (schools.orgs.school == null)
+                            // Paging ends on the first page whose school list is absent or empty,
+                            // and on a body with no container (else below).
+                            if (schools.orgs.school == null || schools.orgs.school.Count == 0)
                             {
                                 boolMoreRecords = false;
                             }
@@ -90,6 +89,8 @@ namespace RecordImporter
                                 }
                             }
                         }
+                        else
+                            boolMoreRecords = false;
                     }
                     else
                         throw new Exception(resOrg.StatusCode.ToString());
@@ -128,15 +129,14 @@ namespace RecordImporter
                         string defaultCountry = DefaultCountry();
                         VNLocation newCountry = new VNLocation(_session, 0) { ShortName = defaultCountry, Level = VNLocation.LevelEnum.Country, Status = Role.Status.Active };
                         newCountry.SetParentID(0);
-                        // A new country is added on every creation, even when one with this name
-                        // already exists.
-                        int countryID = newCountry.Add();
+                        // The country, and the city under it, are reused when one with this name
+                        // exists; only a missing one is added.
+                        int countryID = _session.Locations.FindMatchOrCreateInLevel(defaultCountry, null, fieldLoc)?.ID ?? newCountry.Add();
 
-                        // Needs metadata.city; the parent link uses the id returned by the
-                        // country's Add.
+                        // Needs metadata.city; the parent link uses the country's id.
                         VNLocation newCity = new VNLocation(_session, 0) { ShortName = school.metadata.city, Level = VNLocation.LevelEnum.City, Country=defaultCountry, Status = Role.Status.Active };
                         newCity.SetParentID(countryID);
-                        int cityID = newCity.Add();
+                        int cityID = _session.Locations.FindMatchOrCreateInLevel(school.metadata.city ?? "", _session.Locations.Get(countryID), fieldLoc)?.ID ?? newCity.Add();
                         
                         VNLocation newSchool = new VNLocation(_session, 0) { ShortName = school.name, Level = VNLocation.LevelEnum.School, Country=defaultCountry, City=school.metadata.city, Status = Role.Status.Active };
                         newSchool.SetParentID(cityID);
@@ -209,7 +209,7 @@ namespace RecordImporter
                 // Clears rule state left by the previous school or staff run before this school's
                 // pages.
                 _importRule.Reset();
-                HttpClient httpClientOR = GetHttpClient();
+                using HttpClient httpClientOR = GetHttpClient();
                 int studentCount = 0;
 
                 int intCurrentOffset = 0;
@@ -225,12 +225,12 @@ namespace RecordImporter
                     if (resUsers.IsSuccessStatusCode)
                     {
                         var strStudents = await resUsers.Content.ReadAsStringAsync();
-                        MqEventLog.LogInformation("studentString=" + strStudents, MqEventLog.EventLogLevel.Informational, "ImportStudents");
+                        MqEventLog.LogInformation("studentString length=" + strStudents.Length, MqEventLog.EventLogLevel.Informational, "ImportStudents");
                         OneRosterStudentContainer assts = JsonConvert.DeserializeObject<OneRosterStudentContainer>(strStudents);
                         if (assts != null)
                         {
                             List<OneRosterStudentDetail> kids = assts.users.student;
-                            if (kids == null)
+                            if (kids == null || kids.Count == 0)
                             {
                                 boolMoreRecords = false;
                             }
@@ -255,6 +255,8 @@ namespace RecordImporter
                                 studentCount += kids.Count;
                             }
                         }
+                        else
+                            boolMoreRecords = false;
                     }
                     else
                         throw new Exception(resUsers.StatusCode.ToString());
@@ -281,7 +283,7 @@ namespace RecordImporter
             {
                 MqEventLog.LogInformation("Getting Staff", MqEventLog.EventLogLevel.Informational, "ImportStaff");
                 _importRule.Reset();
-                HttpClient httpClientOR = GetHttpClient();
+                using HttpClient httpClientOR = GetHttpClient();
                 int staffCount = 0;
                 
 
@@ -306,12 +308,12 @@ namespace RecordImporter
                     if (resUsers.IsSuccessStatusCode)
                     {
                         var strStaffs = await resUsers.Content.ReadAsStringAsync();
-                        MqEventLog.LogInformation("staffString=" + strStaffs, MqEventLog.EventLogLevel.Informational, "ImportStaff");
+                        MqEventLog.LogInformation("staffString length=" + strStaffs.Length, MqEventLog.EventLogLevel.Informational, "ImportStaff");
                         OneRosterStaffContainer assts = JsonConvert.DeserializeObject<OneRosterStaffContainer>(strStaffs);
                         if (assts != null)
                         {
                             List<OneRosterStaffDetail> vals = assts.users.staff;
-                            if (vals == null)
+                            if (vals == null || vals.Count == 0)
                             {
                                 boolMoreRecords = false;
                             }
@@ -337,6 +339,8 @@ namespace RecordImporter
                                 staffCount += vals.Count;
                             }
                         }
+                        else
+                            boolMoreRecords = false;
                     }
                     else
                         throw new Exception(resUsers.StatusCode.ToString());

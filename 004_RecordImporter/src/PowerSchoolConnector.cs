@@ -147,6 +147,10 @@ namespace RecordImporter
                             {
                                 string authToken = getAuthenticationTokenTask.Result;
                                 MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers authToken=" + (string.IsNullOrEmpty(authToken) ? "" : "***"), MqEventLog.EventLogLevel.Debug);
+                                // Without a token (its failure is logged) the rule is skipped and
+                                // not marked as run.
+                                if (string.IsNullOrEmpty(authToken))
+                                    continue;
                                 //Only students with an email are imported
                                 userImportRule.SkipIfNoEmail = true;
 
@@ -213,17 +217,17 @@ namespace RecordImporter
                 var authenticationString = string.Format("{0}:{1}", strClientID, strClientSecret);
                 var base64EncodedAuthenticationString = Convert.ToBase64String(Encoding.UTF8.GetBytes(authenticationString));
 
-                // A new HttpClient is created per call and not disposed.
-                HttpClient httpClient08 = new HttpClient
+                // A new HttpClient is created per call and disposed at the end of it.
+                using HttpClient httpClient08 = new HttpClient
                 {
                     BaseAddress = new Uri(strURL)
                 };
                 httpClient08.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", string.Format("Basic {0}", base64EncodedAuthenticationString));
 
-                var request = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
+                using var request = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
                 string strContent = "grant_type=client_credentials";
                 request.Content = new StringContent(strContent, Encoding.UTF8, "application/x-www-form-urlencoded");
-                var response = await httpClient08.SendAsync(request).ConfigureAwait(false);
+                using var response = await httpClient08.SendAsync(request).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
                     strResponse = await response.Content.ReadAsStringAsync();
@@ -239,8 +243,9 @@ namespace RecordImporter
                 MqEventLog.LogError(ex);
             }
 
-            // Callers never check for an empty token; the importer is still built with it, so
-            // failed authentication shows up later as failed requests rather than here.
+            // ImportUsers skips a rule given an empty token; the count and the extension test
+            // still build the importer with it, so there failed authentication shows up later as
+            // failed requests.
             return "";
         }
 

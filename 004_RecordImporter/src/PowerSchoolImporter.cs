@@ -44,7 +44,7 @@ namespace RecordImporter
         public async Task TestPowerSchoolExtensions()
         {
             //used to get District, Student, Staff
-            HttpClient client = GetHttpClient();
+            using HttpClient client = GetHttpClient();
             string strQuery = "";
 
             _importRule.ImpRuleDefinition.InitializeImport(true);
@@ -88,7 +88,7 @@ namespace RecordImporter
                                     if (response.IsSuccessStatusCode)
                                     {
                                         string studentData = await response.Content.ReadAsStringAsync();
-                                        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentData);
+                                        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString length=" + studentData.Length);
                                         Entities.PowerSchool.PowerSchoolStudentContainer studentContainer = JsonConvert.DeserializeObject<Entities.PowerSchool.PowerSchoolStudentContainer>(studentData);
                                         if (studentContainer != null)
                                         {
@@ -149,7 +149,7 @@ namespace RecordImporter
             int districtCount = 0;
 
             //used to get District, Student, Staff
-            HttpClient client = GetHttpClient();
+            using HttpClient client = GetHttpClient();
             string strQuery = "";
 
             //District
@@ -204,7 +204,7 @@ namespace RecordImporter
                                         if (response.IsSuccessStatusCode)
                                         {
                                             string studentData = await response.Content.ReadAsStringAsync();
-                                            MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentData);
+                                            MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString length=" + studentData.Length);
                                             Entities.PowerSchool.PowerSchoolStudentContainer studentContainer = JsonConvert.DeserializeObject<Entities.PowerSchool.PowerSchoolStudentContainer>(studentData);
                                             if (studentContainer != null)
                                             {
@@ -290,7 +290,7 @@ namespace RecordImporter
                 MqEventLog.LogInformation("PowerSchoolImporter.Import: Getting schools, students and staff");
 
                 //used to get District, Student, Staff
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 string strQuery = "";
 
                 _importRule.ImpRuleDefinition.InitializeImport(true);
@@ -483,15 +483,15 @@ namespace RecordImporter
                         {
                             string defaultCountry = PowerSchoolImporter.DefaultCountry();
 
-                            // A country, a city and a school location are added in that order,
-                            // each with the previous id as parent, so the school sits under city
-                            // under country.
+                            // A country and a city are reused when found, else added, then a school
+                            // location is added, each with the previous id as parent, so the school
+                            // sits under city under country.
                             VNLocation useLocation = new VNLocation(_session, 0);
                             useLocation.ShortName = defaultCountry;
                             useLocation.Level = VNLocation.LevelEnum.Country;
                             useLocation.Status = Role.Status.Active;
                             useLocation.SetParentID(0);
-                            int countryLocationID = useLocation.Add();
+                            int countryLocationID = _session.Locations.FindMatchOrCreateInLevel(defaultCountry, null, locationField)?.ID ?? useLocation.Add();
 
 
                             VNLocation cityLocation = new VNLocation(_session, 0);
@@ -500,7 +500,7 @@ namespace RecordImporter
                             cityLocation.Country = defaultCountry;
                             cityLocation.Status = Role.Status.Active;
                             cityLocation.SetParentID(countryLocationID);
-                            int cityLocationID = cityLocation.Add();
+                            int cityLocationID = _session.Locations.FindMatchOrCreateInLevel(school.addresses.physical.city ?? "", _session.Locations.Get(countryLocationID), locationField)?.ID ?? cityLocation.Add();
 
 
                             VNLocation schoolLocationTemp = new VNLocation(_session, 0);
@@ -552,7 +552,7 @@ namespace RecordImporter
                 _importRule.Reset();
 
                 //used to get District, Student, Staff
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 string strQuery = "";
 
                 int studentCount = 0;
@@ -572,7 +572,7 @@ namespace RecordImporter
                     if (response.IsSuccessStatusCode)
                     {
                         string studentData = await response.Content.ReadAsStringAsync();
-                        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentData);
+                        MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString length=" + studentData.Length);
                         Entities.PowerSchool.PowerSchoolStudentContainer studentContainer = JsonConvert.DeserializeObject<Entities.PowerSchool.PowerSchoolStudentContainer>(studentData);
                         if (studentContainer != null)
                         {
@@ -652,7 +652,7 @@ namespace RecordImporter
                 _importRule.Reset();
 
                 //used to get District, Student, Staff
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 string strQuery = "";
 
                 //district/school/staff is equiv to this: school/{ID}/staff
@@ -683,7 +683,7 @@ namespace RecordImporter
                     if (response.IsSuccessStatusCode)
                     {
                         string staffData = await response.Content.ReadAsStringAsync();
-                        MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff staffString=" + staffData);
+                        MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff staffString length=" + staffData.Length);
                         Entities.PowerSchool.PowerSchoolStaffContainer staffContainer = JsonConvert.DeserializeObject<Entities.PowerSchool.PowerSchoolStaffContainer>(staffData);
                         if (staffContainer != null)
 
@@ -888,18 +888,18 @@ namespace RecordImporter
         {
             try
             {
-                HttpClient client = GetHttpClient();
+                using HttpClient client = GetHttpClient();
                 // Builds, for example, "ws/v1/student/123?extensions=u_a,u_b" using the comma list
                 // from GetExtensionsFromMappings.
                 string strQuery = "ws/v1/student/" + studentID + "?extensions=" + extensions;
                 MqEventLog.LogInformation("PowerSchoolImporter.GetStudentExtensions strQuery=" + strQuery);
-                HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
+                using HttpResponseMessage response = await client.GetAsync(strQuery).ConfigureAwait(false);
                 // A failed status leaves the row's extension columns as they were, without an
                 // exception.
                 if (response.IsSuccessStatusCode)
                 {
                     string studentStringWithExtensions = await response.Content.ReadAsStringAsync();
-                    MqEventLog.LogInformation("studentStringWithExtensions=" + studentStringWithExtensions);
+                    MqEventLog.LogInformation("studentStringWithExtensions length=" + studentStringWithExtensions.Length);
                     Entities.PowerSchool.PowerSchoolStudentExt studentWithExtensionContainer = JsonConvert.DeserializeObject<Entities.PowerSchool.PowerSchoolStudentExt>(studentStringWithExtensions);
                     if (studentWithExtensionContainer != null)
                     {
@@ -919,7 +919,7 @@ namespace RecordImporter
                                         if (mappedField.ExternalFieldName.StartsWith(EXTENSION_PREFIX))
                                         {
                                             string[] split = mappedField.ExternalFieldName.Split('.');
-                                            if (split.Length >= 2)
+                                            if (split.Length >= 3)
                                             {
                                                 // An extension mapping is named
                                                 // "EXT.<table>.<field>"; split[1] must equal the

@@ -4,8 +4,8 @@
 //   GET  ims/oneroster/v1p1/schools?limit=&offset=                      -> {"orgs":{"school":[...]}}
 //   GET  ims/oneroster/v1p1/schools/{sourceId}/teachers?limit=&offset=  -> {"users":{"staff":[...]}}
 //   GET  ims/oneroster/v1p1/schools/{sourceId}/students?limit=&offset=  -> {"users":{"student":[...]}}
-// Bearer from the token call; else 401. limit defaults to 100; past the last page the list is left out
-// ({"orgs":{}}). Data: oneroster/schools.json (orgs with sourceId) and
+// Bearer from the token call; else 401. limit defaults to 100; past the last page the list is empty
+// ({"orgs":{"school":[]}}), as paging services answer. Data: oneroster/schools.json (orgs with sourceId) and
 // oneroster/users.json (users with role "teacher"/"student" and orgs [{"sourceId"}]).
 using System.Collections.Generic;
 using System.Linq;
@@ -43,10 +43,7 @@ namespace StandInServer
         static JObject Page(Call c, List<JToken> all, string key)
         {
             var page = all.Skip(c.QInt("offset", 0, 0)).Take(c.QInt("limit", 100, 1)).ToList();
-            var box = new JObject();
-            if (page.Count > 0)
-                box[key] = new JArray(page);
-            return box;
+            return new JObject { [key] = new JArray(page) };
         }
 
         static void Schools(Call c)

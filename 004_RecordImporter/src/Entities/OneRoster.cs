@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 
-// The JSON of the OneRoster v1.1 service, as the importer reads it. Only string and object
+// The JSON of the OneRoster v1.1 service, as the importer reads it. String, value and object
 // properties become columns of the import table (dotted paths; "Item" is a list's first element).
 namespace RecordImporter.Entities.OneRoster
 {
     /// <summary>
-    /// A page of ims/oneroster/v1p1/schools: {"orgs":{"school":[...]}}; past the last page the list is absent.
+    /// A page of ims/oneroster/v1p1/schools: {"orgs":{"school":[...]}}; past the last page the list is empty or absent.
     /// </summary>
     public class OneRosterSchoolContainer
     {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-// The JSON of the PowerSchool SIS API (ws/v1), as the importer reads it. Only string and object
+// The JSON of the PowerSchool SIS API (ws/v1), as the importer reads it. String, value and object
 // properties become columns of the import table (dotted paths; "Item" is a list's first element).
 namespace RecordImporter.Entities.PowerSchool
 {
